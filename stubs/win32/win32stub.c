@@ -1,0 +1,1 @@
+int win32stub_placeholder;
