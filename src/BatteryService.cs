@@ -653,14 +653,6 @@ namespace DeviceBattery
             }
             if (needwakeUp) _queryConnectedNow = true;
 
-            // Commit prioritized ordering while preserving every device in the list.
-            found.Sort(new Comparison<DeviceState>(delegate(DeviceState a, DeviceState b)
-            {
-                int c = a.Order.CompareTo(b.Order);
-                if (c != 0) return c;
-                return string.Compare(a.DisplayName, b.DisplayName, StringComparison.CurrentCultureIgnoreCase);
-            }));
-
             lock (_gate)
             {
                 _devices.Clear();
@@ -673,6 +665,14 @@ namespace DeviceBattery
                     // pass.
                     if (_devices[i].NextDue == DateTime.MinValue) _devices[i].NextDue = DateTime.Now;
                 }
+                // Commit prioritized ordering while preserving every device in the list; it runs
+                // after the preferences, so the user's order and name count.
+                _devices.Sort(new Comparison<DeviceState>(delegate(DeviceState a, DeviceState b)
+                {
+                    int c = a.Order.CompareTo(b.Order);
+                    if (c != 0) return c;
+                    return string.Compare(a.DisplayName, b.DisplayName, StringComparison.CurrentCultureIgnoreCase);
+                }));
             }
             // The first sweep or a migrated ATK identity forces a full write of known devices;
             // later sweeps write only when something changed.
@@ -1028,7 +1028,7 @@ namespace DeviceBattery
                     if (!awaiting)
                     {
                         device.LastReading = reading;
-                        if (reading.Source == BatterySourceKind.Vendor) device.SourceDescription = "Airoha 厂商 BLE";
+                        if (reading.Source == BatterySourceKind.Vendor && device.Transport == TransportKind.BluetoothLe) device.SourceDescription = "Airoha 厂商 BLE";
                     }
                     else
                     {
@@ -1190,6 +1190,7 @@ namespace DeviceBattery
                     {
                         hadWarnState = device.WarnedLevels.Count > 0;
                         if (hadWarnState) device.WarnedLevels.Clear();
+                        device.LastWarnPercent = -1;
                     }
                     else
                     {

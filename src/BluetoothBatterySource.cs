@@ -499,10 +499,10 @@ namespace DeviceBattery
                 return false;
             }
             bool ok = _airoha.TryRead(ble, budget, reading);
-            // A missing vendor service is recorded as Unsupported, separately from other failures,
+            // A missing vendor service is recorded as NotSupported, separately from other failures,
             // so the cache can treat the two outcomes differently.
             AirohaReadOutcome outcome = ok ? AirohaReadOutcome.Success
-                : (_airoha.ServiceMissing ? AirohaReadOutcome.Unsupported : AirohaReadOutcome.Failed);
+                : (_airoha.ServiceMissing ? AirohaReadOutcome.NotSupported : AirohaReadOutcome.Failed);
             _airohaCache.Record(cacheKey, outcome, DateTime.Now);
             if (ok)
             {

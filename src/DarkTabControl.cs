@@ -50,7 +50,7 @@ namespace DeviceBattery
             int dpi = 96;
             try
             {
-                dpi = DeviceDpi;
+                dpi = UiScale.ReadDeviceDpi(this);
             }
             catch (Exception)
             {

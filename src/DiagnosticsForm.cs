@@ -219,6 +219,7 @@ namespace DeviceBattery
             _layout.Apply(this, new Size(DesignWidth, DesignHeight), new Size(DesignMinWidth, DesignMinHeight), factor);
         }
 
+#if !MONO
         protected override void OnDpiChanged(DpiChangedEventArgs e)
         {
             // After a DPI change the layout is rescaled and the window and scrollbar theme applied
@@ -227,6 +228,7 @@ namespace DeviceBattery
             ApplyDpiLayout();
             ApplyWindowTheme();
         }
+#endif
 
         protected override void Dispose(bool disposing)
         {

@@ -247,11 +247,13 @@ namespace DeviceBattery
             if (bottom.Width > 0 && bottom.Height > 0) Surface.Card(g, this, bottom);
         }
 
+#if !MONO
         protected override void OnDpiChanged(DpiChangedEventArgs e)
         {
             base.OnDpiChanged(e);
             ApplyDpiLayout();
         }
+#endif
 
         protected override void Dispose(bool disposing)
         {

@@ -387,13 +387,14 @@ namespace DeviceBattery
             if (string.IsNullOrEmpty(id)) return;
             AppSettings.SetDeviceForceVisible(id, forceVisible);
             AppSettings.Save();
-            // Preferences are re-applied to matching devices in the current snapshot so the change
-            // shows before the next poll.
+            // Preferences are re-applied to matching devices in the current snapshot; the service
+            // applies them at discovery, so one is requested for the change to show now.
             for (int i = 0; i < _snapshot.Devices.Count; i++)
             {
                 DeviceState d = _snapshot.Devices[i];
                 if (d != null && string.Equals(d.Id, id, StringComparison.Ordinal)) AppSettings.ApplyDevicePreferences(d);
             }
+            _service.RequestDiscovery();
             RefreshUi();
         }
 

@@ -20,10 +20,20 @@ namespace DeviceBattery
         public static float RawFactor(Control control)
         {
             int dpi=DesignDpi;
-            if(control!=null)try{dpi=control.DeviceDpi;}catch(Exception){dpi=DesignDpi;}
+            if(control!=null)try{dpi=ReadDeviceDpi(control);}catch(Exception){dpi=DesignDpi;}
             if(dpi<DesignDpi)dpi=DesignDpi;
             if(dpi>MaxDpi)dpi=MaxDpi;
             return dpi/(float)DesignDpi;
+        }
+
+        /// <summary>
+        /// Reads DeviceDpi in a method of its own: a runtime without it (Mono) throws when the
+        /// method is compiled, so the throw reaches the caller's catch.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        internal static int ReadDeviceDpi(Control control)
+        {
+            return control.DeviceDpi;
         }
 
         public static int Scale(int value,float factor)
