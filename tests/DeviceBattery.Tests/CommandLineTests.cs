@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Web.Script.Serialization;
+using Xunit;
+
+namespace DeviceBattery.Tests
+{
+    /// <summary>The command-line jobs, run on the built exe as a user runs it.</summary>
+    public class CommandLineTests : IDisposable
+    {
+        private readonly string _home = Path.Combine(Path.GetTempPath(), "devicebattery-cli", Guid.NewGuid().ToString("N"));
+
+        public CommandLineTests()
+        {
+            Directory.CreateDirectory(_home);
+        }
+
+        public void Dispose()
+        {
+            foreach (string name in new[] { "portable.txt", "settings.json", "device-battery-once.json", "autostart-result.txt" })
+                File.Delete(Path.Combine(TestSupport.OutputDirectory, name));
+        }
+
+        private int Run(string machine, out string output, params string[] arguments)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("mono", "DeviceBattery.exe " + string.Join(" ", arguments));
+            start.WorkingDirectory = TestSupport.OutputDirectory;
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            start.EnvironmentVariables["HOME"] = _home;
+            start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(_home, ".config");
+            start.EnvironmentVariables["DEVICEBATTERY_MACHINE"] = Path.Combine(TestSupport.OutputDirectory, "machines", machine);
+            using (Process process = Process.Start(start))
+            {
+                output = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(60000), "the program did not end");
+                return process.ExitCode;
+            }
+        }
+
+        [Fact]
+        public void OncePrintsTheDevicesAndTheirPercentAsJson()
+        {
+            string output;
+            Assert.Equal(0, Run("cli-one.txt", out output, "--once"));
+            Dictionary<string, object> root = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(output.Trim());
+            object[] devices = (object[])root["devices"];
+            Dictionary<string, object> mouse = (Dictionary<string, object>)devices[0];
+            Assert.Equal(66, mouse["percent"]);
+            Assert.Equal("鼠标", mouse["category"]);
+            Assert.Equal(output.Trim(), File.ReadAllText(Path.Combine(TestSupport.OutputDirectory, "device-battery-once.json")).Trim());
+        }
+
+        [Fact]
+        public void OnceOnAnEmptyMachineExitsWithTwo()
+        {
+            string output;
+            Assert.Equal(2, Run("cli-empty.txt", out output, "--snapshot"));
+            Assert.Contains("\"devices\":[]", output);
+        }
+
+        [Fact]
+        public void AutostartOnThenOffWritesAndRemovesTheRunValue()
+        {
+            string output;
+            string runValues = Path.Combine(_home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "run", "values.xml");
+            Assert.Equal(0, Run("cli-empty.txt", out output, "--autostart", "on"));
+            Assert.Equal("OK on", File.ReadAllText(Path.Combine(TestSupport.OutputDirectory, "autostart-result.txt")).Trim());
+            Assert.Contains("DeviceBatteryTray", File.ReadAllText(runValues));
+            Assert.Equal(0, Run("cli-empty.txt", out output, "--autostart", "off"));
+            Assert.Equal("OK off", output.Trim());
+            Assert.DoesNotContain("DeviceBatteryTray", File.Exists(runValues) ? File.ReadAllText(runValues) : "");
+        }
+
+        [Fact]
+        public void PortableKeepsSettingsBesideTheExeUntilNoPortable()
+        {
+            string output;
+            string besideExe = Path.Combine(TestSupport.OutputDirectory, "settings.json");
+            Run("cli-empty.txt", out output, "--portable", "--once");
+            Assert.True(File.Exists(Path.Combine(TestSupport.OutputDirectory, "portable.txt")));
+            Assert.True(File.Exists(besideExe));
+            File.Delete(besideExe);
+            Run("cli-empty.txt", out output, "--no-portable", "--once");
+            Assert.False(File.Exists(Path.Combine(TestSupport.OutputDirectory, "portable.txt")));
+            Assert.False(File.Exists(besideExe));
+            Assert.True(File.Exists(Path.Combine(_home, ".config", "DeviceBatteryTray", "settings.json")));
+        }
+    }
+}
