@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Xunit;
 
 namespace DeviceBattery.Tests
@@ -10,9 +9,8 @@ namespace DeviceBattery.Tests
         {
             TestSupport.UseMachine("vendor-devices.txt");
             var source = new VendorHidBatterySource();
-            List<VendorDevice> devices = source.Find(HidEnumerator.FindAll());
-            VendorDevice device = devices.Find(d => d.Name == name);
-            Assert.NotNull(device);
+            // Each device is listed once, by its best-ranked interface.
+            VendorDevice device = Assert.Single(source.Find(HidEnumerator.FindAll()), d => d.Name == name);
             Assert.Equal(category, device.Category.ToString());
             // BatteryService.QueryOne reads vendor devices with a 700 ms timeout.
             return source.Read(device, 700);
@@ -38,13 +36,15 @@ namespace DeviceBattery.Tests
             Assert.Equal(charging, reading.Charging);
         }
 
-        [Fact]
-        public void AsusStandbyLevelZeroIsNotReadAsEmpty()
+        [Theory]
+        [InlineData("ROG Gladius III EVA 2", "Mouse", "鼠标处于待机，未给出电量")]
+        [InlineData("Arctis Nova Pro Wireless", "Headset", "耳机已关机或不在范围内")]
+        public void DeviceThatSaysItIsAsleepOrOffGivesNoPercent(string name, string category, string error)
         {
-            BatteryReading reading = ReadDevice("ROG Gladius III EVA 2", "Mouse");
+            BatteryReading reading = ReadDevice(name, category);
             Assert.True(reading.DeviceFound);
             Assert.Null(reading.Percent);
-            Assert.Equal("鼠标处于待机，未给出电量", reading.Error);
+            Assert.Equal(error, reading.Error);
         }
     }
 }

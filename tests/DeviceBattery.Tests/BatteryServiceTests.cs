@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+namespace DeviceBattery.Tests
+{
+    /// <summary>Service rules that the tray and --once rest on, through BatteryService on a machine file.</summary>
+    public class BatteryServiceTests
+    {
+        private const string MouseA = "bt address=D4:3A:2C:51:7E:01 name=\"A Mouse\" transport=le connected=yes\n  service uuid=1812\n  service uuid=180F\n  char uuid=2A19 value={0:X2}\n";
+        private const string MouseB = "bt address=D4:3A:2C:51:7E:02 name=\"B Mouse\" transport=le connected=yes\n  service uuid=1812\n  service uuid=180F\n  char uuid=2A19 value=50\n";
+
+        private static string WriteMachine(string path, string text, int version)
+        {
+            File.WriteAllText(path, "adapter radio=on\n" + text);
+            // The stand-ins read the file again when its time changes.
+            File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddSeconds(version));
+            return path;
+        }
+
+        private static DeviceState WaitFor(BatteryService service, Func<DeviceState, bool> done)
+        {
+            DateTime stop = DateTime.Now.AddSeconds(20);
+            while (DateTime.Now < stop)
+            {
+                BatterySnapshot snapshot = service.GetSnapshot();
+                if (snapshot.Devices.Count > 0 && done(snapshot.Devices[0])) return snapshot.Devices[0];
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("the service did not reach the expected state");
+        }
+
+        [Fact]
+        public void WarningLevelsFireAgainAfterTheBatteryRecovers()
+        {
+            TestSupport.NewSettingsFolder();
+            string path = TestSupport.UseMachine(Path.Combine(Path.GetTempPath(), "devicebattery-tests", Guid.NewGuid().ToString("N") + ".txt"));
+            List<int> warned = new List<int>();
+            using (BatteryService service = new BatteryService())
+            {
+                service.LowBattery += delegate(object sender, LowBatteryEventArgs e) { lock (warned) warned.Add(e.Percent); };
+                WriteMachine(path, string.Format(MouseA, 8), 1);
+                service.Start(false);
+                WaitFor(service, d => d.HasValue && d.PercentOrZero == 8);
+                // Recovered by 6 %, which clears the warnings, then down to the first level again.
+                foreach (int percent in new[] { 14, 20 })
+                {
+                    WriteMachine(path, string.Format(MouseA, percent), percent);
+                    service.RequestRefreshAll();
+                    WaitFor(service, d => d.PercentOrZero == percent);
+                }
+                Thread.Sleep(300);
+            }
+            lock (warned) Assert.Equal(new List<int> { 8, 20 }, warned);
+        }
+
+        [Fact]
+        public void SavedOrderAndNameDecideTheListOrder()
+        {
+            TestSupport.NewSettingsFolder();
+            string path = TestSupport.UseMachine(Path.Combine(Path.GetTempPath(), "devicebattery-tests", Guid.NewGuid().ToString("N") + ".txt"));
+            WriteMachine(path, string.Format(MouseA, 60) + MouseB, 1);
+            AppSettings.Current.DeviceOrder["bt:D43A2C517E02"] = -1;
+            using (BatteryService service = new BatteryService())
+            {
+                service.Start(false);
+                DeviceState first = WaitFor(service, d => true);
+                Assert.Equal("B Mouse", first.DisplayName);
+            }
+        }
+    }
+}
