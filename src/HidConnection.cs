@@ -4,8 +4,8 @@ using System.Runtime.InteropServices;
 namespace DeviceBattery
 {
     /// <summary>
-    /// 一个打开的 HID 接口：重叠 I/O 读写输入/输出报告，带超时。
-    /// 构造时不做任何原生调用；Close 与 Dispose 可重复调用，关闭后可再次 Open。
+    /// An open HID interface: input and output reports over overlapped I/O with timeouts. The
+    /// constructor makes no native call; Close and Dispose may repeat, and Open works again after them.
     /// </summary>
     internal sealed class HidConnection : IDisposable
     {
@@ -29,7 +29,7 @@ namespace DeviceBattery
             return OpenWith(path, Native.GENERIC_READ | Native.GENERIC_WRITE);
         }
 
-        /// <summary>只读打开，给只监听输入报告的协议用。</summary>
+        /// <summary>Read-only, for protocols that only listen to input reports.</summary>
         public bool OpenRead(string path)
         {
             return OpenWith(path, Native.GENERIC_READ);
@@ -72,7 +72,7 @@ namespace DeviceBattery
             }
         }
 
-        /// <summary>写一个输出报告（byte 0 为 Report ID），不足输出报告长度时补 0。</summary>
+        /// <summary>Writes one output report (report id in byte 0), padded with zeros to the output report length.</summary>
         public bool Write(byte[] report)
         {
             if (!IsOpen || report == null || report.Length == 0) return false;
@@ -95,8 +95,8 @@ namespace DeviceBattery
         }
 
         /// <summary>
-        /// 读下一个输入报告；超时返回 false。带编号的报告保留 byte 0 的 Report ID，
-        /// 不带编号的去掉开头的 0x00；超出 buffer 的部分丢弃。
+        /// Reads the next input report; false on timeout. A numbered report keeps its id in byte 0,
+        /// an unnumbered one loses its leading 0x00; bytes beyond the buffer are dropped.
         /// </summary>
         public bool Read(byte[] buffer, int timeoutMs, out int read)
         {

@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace DeviceBattery
 {
-    /// <summary>一个 HID 顶层集合（接口）：路径、身份、用途页与报告长度（含 Report ID 字节）。</summary>
+    /// <summary>One HID top-level collection (interface); report lengths include the report-id byte.</summary>
     internal sealed class HidDeviceInfo
     {
         public string Path;
@@ -45,7 +45,7 @@ namespace DeviceBattery
         }
     }
 
-    /// <summary>罗技接收器后面的一台 HID++ 设备。</summary>
+    /// <summary>A HID++ device behind a Logitech receiver.</summary>
     internal sealed class HidppDevice
     {
         public HidDeviceInfo Info;
