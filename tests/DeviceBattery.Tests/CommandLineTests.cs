@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -25,6 +26,55 @@ namespace DeviceBattery.Tests
 
         private int Run(string machine, out string output, params string[] arguments)
         {
+            using (Process process = Start(machine, arguments))
+            {
+                output = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(60000), "the program did not end");
+                return process.ExitCode;
+            }
+        }
+
+        /// <summary>Waits for the message box's OK button on the test display, presses it and returns the exit code.</summary>
+        private int RunAndCloseMessageBox(string machine, params string[] arguments)
+        {
+            using (Process process = Start(machine, arguments))
+            {
+                string button = "";
+                for (int i = 0; i < 100 && button.Length == 0 && !process.HasExited; i++)
+                {
+                    Thread.Sleep(200);
+                    button = Xdotool("search --name ^OK$").Trim();
+                }
+                try
+                {
+                    Assert.NotEqual("", button);
+                    Xdotool("windowfocus " + button.Split('\n')[0] + " key Return");
+                    Assert.True(process.WaitForExit(10000), "the program went on after its message box");
+                    return process.ExitCode;
+                }
+                finally
+                {
+                    if (!process.HasExited) process.Kill();
+                }
+            }
+        }
+
+        private static string Xdotool(string arguments)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("xdotool", arguments);
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            start.RedirectStandardError = true;
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+        }
+
+        private Process Start(string machine, string[] arguments)
+        {
             ProcessStartInfo start = new ProcessStartInfo("mono", "DeviceBattery.exe " + string.Join(" ", arguments));
             start.WorkingDirectory = TestSupport.OutputDirectory;
             start.UseShellExecute = false;
@@ -32,12 +82,20 @@ namespace DeviceBattery.Tests
             start.EnvironmentVariables["HOME"] = _home;
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(_home, ".config");
             start.EnvironmentVariables["DEVICEBATTERY_MACHINE"] = Path.Combine(TestSupport.OutputDirectory, "machines", machine);
-            using (Process process = Process.Start(start))
-            {
-                output = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(60000), "the program did not end");
-                return process.ExitCode;
-            }
+            return Process.Start(start);
+        }
+
+        [Fact]
+        public void HelpShowsTheUsageBoxAndEnds()
+        {
+            Assert.Equal(0, RunAndCloseMessageBox("cli-empty.txt", "--help"));
+        }
+
+        [Fact]
+        public void LowIntegrityStartExplainsAndEndsWithoutTheTray()
+        {
+            Assert.Equal(0, RunAndCloseMessageBox("cli-low-integrity.txt"));
+            Assert.False(File.Exists(Path.Combine(_home, ".config", "DeviceBatteryTray", "running.marker")));
         }
 
         [Fact]
