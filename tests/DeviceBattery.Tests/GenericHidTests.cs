@@ -25,7 +25,7 @@ namespace DeviceBattery.Tests
                 Assert.Equal(TransportKind.Usb, keyboard.Transport);
                 Assert.Equal(25, keyboard.PercentOrZero);
                 Assert.Equal(BatterySourceKind.GenericHid, keyboard.LastReading.Source);
-                Assert.Equal(1, devices.FindAll(d => d.DisplayName == "Battery Keyboard").Count);
+                Assert.Single(devices.FindAll(d => d.DisplayName == "Battery Keyboard"));
 
                 DeviceState mouse = devices.Find(d => d.DisplayName == "Battery Mouse");
                 Assert.Equal(DeviceCategory.Mouse, mouse.Category);

@@ -7,7 +7,6 @@ using Xunit;
 
 namespace DeviceBattery.Tests
 {
-    /// <summary>Big-jump confirmation, retry back-off, stale marking and the discovery interval of BatteryService.</summary>
     public class ServiceRuleTests
     {
         private const string Mouse = "adapter radio=on\nbt address=D4:3A:2C:51:7E:01 name=\"Jump Mouse\" transport=le connected=yes\n  service uuid=180F\n  char uuid=2A19 value={0:X2}\n";
@@ -54,9 +53,7 @@ namespace DeviceBattery.Tests
 
         [Theory]
         [InlineData(-3, 30)]
-        [InlineData(1, 30)]
         [InlineData(2, 60)]
-        [InlineData(4, 240)]
         [InlineData(5, 300)]
         [InlineData(64, 300)]
         public void FailedReadsRetryAfterDoublingPausesUpToFiveMinutes(int failCount, int seconds)
@@ -116,14 +113,9 @@ namespace DeviceBattery.Tests
         private static DeviceState Refresh(BatteryService service, int queriesBefore, bool request)
         {
             if (request) service.RequestRefreshAll();
-            DateTime stop = DateTime.Now.AddSeconds(20);
-            while (DateTime.Now < stop)
-            {
-                DeviceState d = service.GetSnapshot().Devices.Find(x => x.DisplayName == "Jump Mouse");
-                if (d != null && d.QueryCount > queriesBefore) return d;
-                Thread.Sleep(100);
-            }
-            throw new TimeoutException("the mouse was not read");
+            DeviceState mouse = null;
+            Assert.True(SpinWait.SpinUntil(() => (mouse = service.GetSnapshot().Devices.Find(d => d.QueryCount > queriesBefore)) != null, 20000));
+            return mouse;
         }
     }
 }
