@@ -7,7 +7,7 @@ using Xunit;
 
 namespace DeviceBattery.Tests
 {
-    /// <summary>Points the program at a fresh settings folder and at one of the machine files in machines/.</summary>
+    /// <summary>Points the program at a fresh settings and log folder and at one of the machine files in machines/.</summary>
     internal static class TestSupport
     {
         public static string OutputDirectory
@@ -20,6 +20,7 @@ namespace DeviceBattery.Tests
             string dir = Path.Combine(Path.GetTempPath(), "devicebattery-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             AppSettings.ConfigDirectoryOverride = dir;
+            Log.DirectoryOverride = Path.Combine(dir, "logs");
             AppSettings.Load();
             return dir;
         }
