@@ -34,22 +34,27 @@ namespace DeviceBattery.Tests
             }
         }
 
-        /// <summary>Waits for the message box's OK button on the test display, presses it and returns the exit code.</summary>
+        /// <summary>Presses the message box's OK button on the test display until the program ends; returns the exit code.</summary>
         private int RunAndCloseMessageBox(string machine, params string[] arguments)
         {
             using (Process process = Start(machine, arguments))
             {
-                string button = "";
-                for (int i = 0; i < 100 && button.Length == 0 && !process.HasExited; i++)
-                {
-                    Thread.Sleep(200);
-                    button = Xdotool("search --name ^OK$").Trim();
-                }
                 try
                 {
-                    Assert.NotEqual("", button);
-                    Xdotool("windowfocus " + button.Split('\n')[0] + " key Return");
-                    Assert.True(process.WaitForExit(10000), "the program went on after its message box");
+                    bool pressed = false;
+                    for (int i = 0; i < 60 && !process.HasExited; i++)
+                    {
+                        // A key sent before the box can take it is lost, so it is sent again until the box closes.
+                        string button = Xdotool("search --name ^OK$").Trim();
+                        if (button.Length > 0)
+                        {
+                            pressed = true;
+                            Xdotool("windowfocus " + button.Split('\n')[0] + " key Return");
+                        }
+                        process.WaitForExit(500);
+                    }
+                    Assert.True(pressed, "no message box was shown");
+                    Assert.True(process.HasExited, "the program went on after its message box");
                     return process.ExitCode;
                 }
                 finally
