@@ -49,7 +49,7 @@ namespace DeviceBattery
                 reading.Error = "HID 设备已移除";
                 return reading;
             }
-            IntPtr handle = OpenQuery(device.Info.Path);
+            IntPtr handle = HidEnumerator.OpenQuery(device.Info.Path);
             if (handle == IntPtr.Zero)
             {
                 reading.Error = "无法打开 HID 设备";
@@ -118,7 +118,7 @@ namespace DeviceBattery
 
         private static bool HasBatteryValue(string path)
         {
-            IntPtr handle = OpenQuery(path);
+            IntPtr handle = HidEnumerator.OpenQuery(path);
             if (handle == IntPtr.Zero) return false;
             IntPtr preparsed;
             try
@@ -134,15 +134,6 @@ namespace DeviceBattery
             {
                 Native.CloseHandle(handle);
             }
-        }
-
-        /// <summary>Access 0 is enough for preparsed data and feature reports, even on a keyboard the system holds.</summary>
-        private static IntPtr OpenQuery(string path)
-        {
-            if (string.IsNullOrEmpty(path)) return IntPtr.Zero;
-            IntPtr handle = Native.CreateFileW(path, 0, Native.FILE_SHARE_READ | Native.FILE_SHARE_WRITE,
-                IntPtr.Zero, Native.OPEN_EXISTING, 0, IntPtr.Zero);
-            return handle == Native.InvalidHandle ? IntPtr.Zero : handle;
         }
 
         /// <summary>

@@ -114,7 +114,7 @@ namespace HostStubs
                     if (!device.Children.Exists(delegate(MachineItem c) { return c.Kind == "service" && Uuid(c.Get("uuid")) == service; })) continue;
                     id = "BTHLEDevice#{" + value + "}_" + Address(device).ToString("x12", CultureInfo.InvariantCulture);
                 }
-                found.Add(new DeviceInformation(id, device.Get("name")));
+                found.Add(new DeviceInformation(id, device));
             }
             return found;
         }
@@ -125,10 +125,8 @@ namespace Windows.Devices.Radios
 {
     public enum RadioState
     {
-        Unknown = 0,
         On = 1,
         Off = 2,
-        Disabled = 3,
     }
 
     public sealed class Radio
@@ -148,7 +146,6 @@ namespace Windows.Devices.Bluetooth
 {
     public enum BluetoothCacheMode
     {
-        Cached = 0,
         Uncached = 1,
     }
 
@@ -161,15 +158,8 @@ namespace Windows.Devices.Bluetooth
     public enum BluetoothMajorClass
     {
         Miscellaneous = 0,
-        Computer = 1,
-        Phone = 2,
-        NetworkAccessPoint = 3,
         AudioVideo = 4,
         Peripheral = 5,
-        Imaging = 6,
-        Wearable = 7,
-        Toy = 8,
-        Health = 9,
     }
 
     public sealed class BluetoothClassOfDevice
@@ -338,7 +328,6 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     {
         None = 0,
         Notify = 1,
-        Indicate = 2,
     }
 
     public sealed class GattDeviceServicesResult
@@ -506,10 +495,13 @@ namespace Windows.Devices.Enumeration
 {
     public sealed class DeviceInformation
     {
-        internal DeviceInformation(string id, string name)
+        internal readonly MachineItem Item;
+
+        internal DeviceInformation(string id, MachineItem item)
         {
             Id = id;
-            Name = name;
+            Name = item.Get("name");
+            Item = item;
         }
 
         public string Id { get; private set; }
@@ -522,7 +514,6 @@ namespace Windows.Devices.Enumeration
 
         public static DeviceWatcher CreateWatcher(string aqsFilter)
         {
-            BtMachine.Select(aqsFilter);
             return new DeviceWatcher(aqsFilter);
         }
     }
@@ -564,7 +555,6 @@ namespace Windows.Devices.Enumeration
         {
             lock (_gate)
             {
-                if (_timer != null) throw new InvalidOperationException("The watcher has already been started.");
                 _known = null;
                 _timer = new Timer(Check, null, 0, 1000);
             }
@@ -593,8 +583,7 @@ namespace Windows.Devices.Enumeration
                 Dictionary<string, string> now = new Dictionary<string, string>();
                 foreach (DeviceInformation info in devices)
                 {
-                    MachineItem device = BtMachine.FindById(info.Id, !info.Id.StartsWith("Bluetooth#", StringComparison.Ordinal));
-                    now[info.Id] = info.Name + "|" + (device != null && BtMachine.Connected(device));
+                    now[info.Id] = info.Name + "|" + BtMachine.Connected(info.Item);
                     string before;
                     if (!_known.TryGetValue(info.Id, out before)) Raise(Added, info);
                     else if (before != now[info.Id]) Raise(Updated, new DeviceInformationUpdate());

@@ -301,7 +301,7 @@ typedef struct {
     uintptr_t *pend_ov;
     int pend_len;
     /* H_EVENT */
-    int signaled, manual;
+    int signaled;                /* manual-reset events only */
 } handle_t;
 
 #define MAXH 256
@@ -418,7 +418,7 @@ unsigned char HidD_GetAttributes(void *h, HIDD_ATTRIBUTES *a)
     int err = 0;
     pthread_mutex_lock(&lock);
     device_t *dev = device_of(h, NULL, &err);
-    if (dev) { a->Size = sizeof *a; a->VendorID = (uint16_t)dev->vid; a->ProductID = (uint16_t)dev->pid; a->VersionNumber = 0x0100; }
+    if (dev) { a->Size = sizeof *a; a->VendorID = (uint16_t)dev->vid; a->ProductID = (uint16_t)dev->pid; }
     pthread_mutex_unlock(&lock);
     errno = err;
     return dev != NULL;
@@ -522,7 +522,6 @@ uint32_t HidP_GetCaps(void *pp, uint16_t *caps)
     memset(caps, 0, 64);                       /* HIDP_CAPS: 32 USHORTs */
     caps[0] = (uint16_t)p->usage; caps[1] = (uint16_t)p->page;
     caps[2] = (uint16_t)p->in; caps[3] = (uint16_t)p->out; caps[4] = (uint16_t)p->feature;
-    caps[22] = 1;                              /* NumberLinkCollectionNodes */
     for (int i = 0; i < p->nval; i++) {
         if (p->vals[i].type == 0) caps[24]++;  /* NumberInputValueCaps */
         else caps[30]++;                       /* NumberFeatureValueCaps */
@@ -552,11 +551,8 @@ uint32_t HidP_GetValueCaps(int type, HIDP_VALUE_CAPS *caps, uint16_t *length, vo
         if (n >= *length) continue;
         HIDP_VALUE_CAPS *c = &caps[n++];
         memset(c, 0, sizeof *c);
-        c->UsagePage = (uint16_t)v->page; c->ReportID = (uint8_t)v->id; c->BitField = 0x02;
-        c->LinkCollection = (uint16_t)v->link; c->LinkUsage = (uint16_t)p->usage; c->LinkUsagePage = (uint16_t)p->page;
-        c->IsAbsolute = 1; c->BitSize = (uint16_t)v->size; c->ReportCount = 1;
-        c->LogicalMin = v->min; c->LogicalMax = v->max;
-        c->Usage = (uint16_t)v->usage; c->DataIndex = (uint16_t)i;
+        c->UsagePage = (uint16_t)v->page; c->ReportID = (uint8_t)v->id; c->LinkCollection = (uint16_t)v->link;
+        c->LogicalMin = v->min; c->LogicalMax = v->max; c->Usage = (uint16_t)v->usage;
     }
     *length = (uint16_t)n;
     return n < total ? HIDP_BUFFER_TOO_SMALL : HIDP_SUCCESS;
@@ -801,11 +797,11 @@ int CancelIo(void *h)
 
 void *CreateEventW(void *sa, int manual, int initial, const WCHAR *name)
 {
-    (void)sa; (void)name;
+    (void)sa; (void)manual; (void)name;
     pthread_mutex_lock(&lock);
     void *h = new_handle(H_EVENT);
     handle_t *e = get_handle(h, H_EVENT);
-    if (e) { e->manual = manual; e->signaled = initial; }
+    if (e) e->signaled = initial;
     pthread_mutex_unlock(&lock);
     errno = h ? 0 : 4;
     return h;
@@ -822,11 +818,9 @@ uint32_t WaitForSingleObject(void *h, uint32_t ms)
     pthread_mutex_lock(&lock);
     handle_t *e = get_handle(h, H_EVENT);
     if (!e) result = 0xFFFFFFFF;                                           /* WAIT_FAILED */
-    while (e && e->kind == H_EVENT && !e->signaled) {
-        if (ms == 0xFFFFFFFF) pthread_cond_wait(&changed, &lock);
-        else if (pthread_cond_timedwait(&changed, &lock, &until) != 0) break;
-    }
-    if (e && e->kind == H_EVENT && e->signaled) { result = 0; if (!e->manual) e->signaled = 0; }
+    while (e && e->kind == H_EVENT && !e->signaled)
+        if (pthread_cond_timedwait(&changed, &lock, &until) != 0) break;
+    if (e && e->kind == H_EVENT && e->signaled) result = 0;
     pthread_mutex_unlock(&lock);
     errno = e ? 0 : 6;
     return result;
