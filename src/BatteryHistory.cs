@@ -305,7 +305,7 @@ namespace DeviceBattery
             return unixEpoch.AddSeconds(seconds).ToLocalTime();
         }
 
-        static long ToUnixSeconds(DateTime value)
+        internal static long ToUnixSeconds(DateTime value)
         {
             // Unspecified and Local kinds are both treated as local time when converted.
             DateTime utc = value.Kind == DateTimeKind.Utc ? value : value.ToUniversalTime();

@@ -69,8 +69,8 @@ namespace DeviceBattery
                     Theme.Faint, align | TextFormatFlags.NoPrefix);
             }
 
-            long fromSec = ToUnixSeconds(From);
-            long toSec = ToUnixSeconds(To);
+            long fromSec = BatteryHistory.ToUnixSeconds(From);
+            long toSec = BatteryHistory.ToUnixSeconds(To);
             var samples = new List<BatteryHistorySample>();
             if (Series != null && Series.Samples != null)
             {
@@ -125,12 +125,6 @@ namespace DeviceBattery
         {
             percent = Math.Max(0, Math.Min(100, percent));
             return plot.Bottom - plot.Height * percent / 100;
-        }
-
-        private static long ToUnixSeconds(DateTime value)
-        {
-            DateTime utc = value.Kind == DateTimeKind.Utc ? value : value.ToUniversalTime();
-            return (long)(utc - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
         }
     }
 }
