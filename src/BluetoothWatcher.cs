@@ -14,6 +14,7 @@ namespace DeviceBattery
         private readonly object _gate = new object();
         private DeviceWatcher[] _watchers = new DeviceWatcher[0];
         private Action _callback;
+        // Set once by Dispose and read under _gate, so no callback starts after Dispose returns.
         private bool _disposed;
 
         public void Start(Action callback)
@@ -36,6 +37,8 @@ namespace DeviceBattery
                 }
                 lock (_gate)
                 {
+                    // A Dispose that ran while the watchers were being built wins: they are never
+                    // started.
                     if (_disposed) return;
                     _callback = callback;
                     _watchers = watchers;

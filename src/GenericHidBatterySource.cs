@@ -27,8 +27,11 @@ namespace DeviceBattery
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (HidDeviceInfo info in all)
             {
+                // Generic Desktop (0x01) usages 0x02 and 0x06 are Mouse and Keyboard.
                 if (info == null || info.UsagePage != 0x01 || (info.Usage != 0x02 && info.Usage != 0x06)) continue;
                 // One entry per physical device: further collections of the same kind are skipped.
+                // The key is taken only once a collection has the value, so a first collection
+                // without it does not hide a later one.
                 string key = info.VendorId + ":" + info.ProductId + ":" + info.SerialNumber + ":" + info.Usage;
                 if (seen.Contains(key) || !HasBatteryValue(info.Path)) continue;
                 seen.Add(key);
@@ -49,6 +52,8 @@ namespace DeviceBattery
                 reading.Error = "HID 设备已移除";
                 return reading;
             }
+            // A zero-access handle is enough for the caps and for feature reports; input reports
+            // need the read handle opened below.
             IntPtr handle = HidEnumerator.OpenQuery(device.Info.Path);
             if (handle == IntPtr.Zero)
             {
@@ -71,6 +76,8 @@ namespace DeviceBattery
                 if (type == Native.HIDP_REPORT_TYPE.HidP_Feature)
                 {
                     report = new byte[length];
+                    // HidD_GetFeature reads the report named in byte 0 into a buffer of the full
+                    // feature report length.
                     report[0] = cap.ReportID;
                     if (!Native.HidD_GetFeature(handle, report, report.Length)) report = null;
                 }
@@ -78,6 +85,9 @@ namespace DeviceBattery
                 {
                     using (var connection = new HidConnection())
                     {
+                        // Windows keeps mouse and keyboard collections for its own exclusive use,
+                        // so read access to them is often refused; that is reported as the
+                        // interface being busy.
                         if (!connection.OpenRead(device.Info.Path))
                         {
                             reading.Error = "无法读取 HID 输入报告（接口被占用）";
@@ -92,6 +102,8 @@ namespace DeviceBattery
                     return reading;
                 }
                 uint raw;
+                // HidP_GetUsageValue parses the whole report, id byte included; the cap's link
+                // collection picks the battery value when the usage occurs more than once.
                 int status = Native.HidP_GetUsageValue(type, BatteryPage, cap.LinkCollection, BatteryUsage, out raw, preparsed, report, (uint)report.Length);
                 long value = raw;
                 if (status != Native.HIDP_STATUS_SUCCESS || cap.LogicalMax <= cap.LogicalMin || value < cap.LogicalMin || value > cap.LogicalMax)
@@ -99,6 +111,7 @@ namespace DeviceBattery
                     reading.Error = string.Format(CultureInfo.InvariantCulture, "HID 电量值无效（{0}，范围 {1}..{2}）", value, cap.LogicalMin, cap.LogicalMax);
                     return reading;
                 }
+                // Scaled from the logical range: 128 in 0..255 gives 50, and 3 in 0..4 gives 75.
                 reading.Percent = (int)Math.Round((value - cap.LogicalMin) * 100.0 / ((long)cap.LogicalMax - cap.LogicalMin));
                 reading.Confidence = ReadingConfidence.High;
                 reading.Raw = string.Format(CultureInfo.InvariantCulture, "{0}/{1}..{2}", value, cap.LogicalMin, cap.LogicalMax);
@@ -158,6 +171,8 @@ namespace DeviceBattery
                 {
                     Native.HIDP_VALUE_CAPS c = all[i];
                     if (c.UsagePage != BatteryPage) continue;
+                    // A range cap covers every usage from UsageMin to UsageMax, so the battery
+                    // usage may sit inside one.
                     if (c.IsRange != 0 ? c.UsageMin > BatteryUsage || c.UsageMax < BatteryUsage : c.Usage != BatteryUsage) continue;
                     type = t;
                     cap = c;
@@ -176,6 +191,8 @@ namespace DeviceBattery
         {
             int offset = reportId == 0 ? 1 : 0;
             var data = new byte[length - offset];
+            // Input reports come only when the device sends one, so reports with other ids are
+            // skipped until the deadline, which is at least 100 ms away.
             int deadline = Environment.TickCount + Math.Max(100, timeoutMs);
             int remaining;
             while ((remaining = deadline - Environment.TickCount) > 0)

@@ -17,6 +17,8 @@ namespace DeviceBattery
         private IntPtr _handle = IntPtr.Zero;
         private IntPtr _event = IntPtr.Zero;
         private IntPtr _overlapped = IntPtr.Zero;
+        // Report lengths from HIDP_CAPS, report-id byte included; 0 when the caps could not be
+        // read, and then the callers' sizes are used.
         private int _inputLength;
         private int _outputLength;
 
@@ -41,10 +43,14 @@ namespace DeviceBattery
             if (string.IsNullOrEmpty(path)) return false;
             try
             {
+                // Both share flags are needed: the system already holds HID interfaces open, and an
+                // exclusive open would fail.
                 IntPtr handle = Native.CreateFileW(path, access, Native.FILE_SHARE_READ | Native.FILE_SHARE_WRITE,
                     IntPtr.Zero, Native.OPEN_EXISTING, Native.FILE_FLAG_OVERLAPPED, IntPtr.Zero);
                 if (handle == Native.InvalidHandle || handle == IntPtr.Zero) return false;
                 _handle = handle;
+                // Manual-reset and unsignalled. ReadFile and WriteFile reset it when an I/O starts,
+                // so one event serves every transfer.
                 _event = Native.CreateEventW(IntPtr.Zero, true, false, null);
                 if (_event == IntPtr.Zero)
                 {
@@ -76,6 +82,8 @@ namespace DeviceBattery
         public bool Write(byte[] report)
         {
             if (!IsOpen || report == null || report.Length == 0) return false;
+            // A HID write takes the full output report length, report id included, so a shorter
+            // report is padded and a longer one refused.
             int length = _outputLength > 0 ? _outputLength : report.Length;
             if (report.Length > length) return false;
             IntPtr buffer = Marshal.AllocHGlobal(length);
@@ -102,6 +110,9 @@ namespace DeviceBattery
         {
             read = 0;
             if (!IsOpen || buffer == null) return false;
+            // ReadFile needs at least the input report length. Without caps, room is made for the
+            // caller's buffer plus a report-id byte, and at least 65 bytes (a 64-byte report and
+            // its id).
             int length = _inputLength > 0 ? _inputLength : Math.Max(buffer.Length + 1, 65);
             IntPtr native = Marshal.AllocHGlobal(length);
             try
@@ -128,17 +139,24 @@ namespace DeviceBattery
         /// <summary>One overlapped ReadFile/WriteFile; bytes moved, or -1 on failure or timeout (the I/O is cancelled).</summary>
         private int Transfer(bool write, IntPtr buffer, int length, int timeoutMs)
         {
+            // Windows wants unused OVERLAPPED members zeroed before each call; only the event is
+            // set.
             for (int i = 0; i < OverlappedSize; i += 8) Marshal.WriteInt64(_overlapped, i, 0);
             Marshal.WriteIntPtr(_overlapped, EventOffset, _event);
+            // The byte-count argument is null, as Windows advises for overlapped I/O; the count
+            // comes from GetOverlappedResult.
             bool done = write
                 ? Native.WriteFile(_handle, buffer, length, IntPtr.Zero, _overlapped)
                 : Native.ReadFile(_handle, buffer, length, IntPtr.Zero, _overlapped);
+            // ERROR_IO_PENDING means the I/O was queued; any other error fails the transfer at
+            // once.
             if (!done && Marshal.GetLastWin32Error() != Native.ERROR_IO_PENDING) return -1;
             int moved;
             if (!done && Native.WaitForSingleObject(_event, timeoutMs) != Native.WAIT_OBJECT_0)
             {
                 Native.CancelIo(_handle);
                 // Waits for the cancel to finish, so the buffer is no longer in use when freed.
+                // A report that completed just before the cancel is still returned.
                 return Native.GetOverlappedResult(_handle, _overlapped, out moved, true) ? moved : -1;
             }
             return Native.GetOverlappedResult(_handle, _overlapped, out moved, false) ? moved : -1;

@@ -29,6 +29,7 @@ namespace DeviceBattery
             {
                 string where = ((InstanceId ?? Path) ?? string.Empty).ToUpperInvariant();
                 string key = string.IsNullOrEmpty(SerialNumber) ? where : SerialNumber;
+                // 32-bit FNV-1a: 2166136261 is the offset basis and 16777619 the prime.
                 uint hash = 2166136261;
                 foreach (char c in key) hash = unchecked((hash ^ c) * 16777619);
                 return string.Format(CultureInfo.InvariantCulture, "{0:X4}{1:X4}i{2}c{3}h{4:X8}",
@@ -49,6 +50,7 @@ namespace DeviceBattery
     internal sealed class HidppDevice
     {
         public HidDeviceInfo Info;
+        // 0xFF addresses the receiver or a direct device; other values are receiver pairing slots.
         public byte DeviceIndex;
         public byte FeatureIndex;
         public string Name;

@@ -44,11 +44,15 @@ namespace DeviceBattery
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
             Font font = Theme.PaintFont(8f, FontStyle.Regular);
+            // Margins: 42 px on the left for the percent labels, 14 px on the right, 12 px above
+            // and 26 px below for the time labels.
             Rectangle plot = new Rectangle(Px(42), Px(12), ClientSize.Width - Px(56), ClientSize.Height - Px(38));
             if (plot.Width <= 0 || plot.Height <= 0) return;
 
             using (var grid = new Pen(Theme.Divider, 1f))
             {
+                // A grid line every 25 %, each labelled in a 16 px box centred on its line and
+                // ending 6 px before the plot.
                 for (int percent = 0; percent <= 100; percent += 25)
                 {
                     int y = YFor(plot, percent);
@@ -58,6 +62,7 @@ namespace DeviceBattery
                 }
             }
             // Five time labels, the outer two aligned to the plot's edges.
+            // Each label box is 90 px wide, room for FormatTime's "MM-dd HH:mm".
             for (int i = 0; i <= 4; i++)
             {
                 DateTime at = From.AddTicks((To - From).Ticks * i / 4);
@@ -87,6 +92,7 @@ namespace DeviceBattery
                 return;
             }
 
+            // x follows the time across From..To and y the percent, which YFor clamps to 0-100.
             var points = new Point[samples.Count];
             for (int i = 0; i < samples.Count; i++)
             {
@@ -110,9 +116,12 @@ namespace DeviceBattery
                 }
                 for (int i = 0; i < samples.Count; i++)
                 {
+                    // Markers are drawn in a second pass, so no line segment covers them.
                     if (samples[i].Charging == 1)
                     {
                         g.FillEllipse(chargeBrush, points[i].X - dot, points[i].Y - dot, dot * 2, dot * 2);
+                        // A ring in the background colour sets the charging dot off from the line
+                        // under it.
                         g.DrawEllipse(ring, points[i].X - dot, points[i].Y - dot, dot * 2, dot * 2);
                     }
                     if (i > 0 && IsReadingJump(samples[i - 1], samples[i]))

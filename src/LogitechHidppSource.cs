@@ -203,9 +203,9 @@ namespace DeviceBattery
             {
                 return null;
             }
-            // Function 0 is sent as a long report, so Exchange expects up to 20 reply bytes for
-            // the name.
-            byte[] request = BuildRequest(deviceIndex, nameFeature, 0x00, 0x00, new byte[0], true);
+            // Function 1 (characters from the index in the first parameter, here 0) is sent as a
+            // long report, so Exchange expects up to 20 reply bytes for the name.
+            byte[] request = BuildRequest(deviceIndex, nameFeature, 0x01, 0x00, new byte[] { 0x00 }, true);
             byte[] response = Exchange(connection, request);
             if (response == null || !IsResponseFor(response, deviceIndex, nameFeature))
             {

@@ -13,15 +13,20 @@ namespace DeviceBattery
     /// </summary>
     internal sealed class SettingsForm : Form
     {
+        // Design sizes at 96 DPI; Load scales them by FitFactor, which may lower the factor so the
+        // window fits its screen.
         private const int DesignWidth = 580;
         private const int DesignHeight = 540;
         private const int DesignMinWidth = 480;
         private const int DesignMinHeight = 420;
 
+        // Stored setting values, in the order of the items in the matching combo box.
         private static readonly string[] ThemeValues = { "system", "light", "dark" };
         private static readonly string[] DisplayValues = { "aggregate", "separate" };
         private static readonly string[] StyleValues = { "soft", "classic", "rounded" };
 
+        // The devices as the tray saw them when the form opened; the form never reads devices
+        // itself.
         private readonly BatterySnapshot _snapshot;
         private readonly FontBag _fonts;
         private readonly DarkTabControl _tabs;
@@ -53,6 +58,7 @@ namespace DeviceBattery
         private readonly SurfaceCheckBox _autoColor;
         private readonly SurfaceButton _color;
         private readonly SurfaceCheckBox _showVoltage;
+        // Set on Load from FitFactor; until then Px gives design sizes.
         private float _scale = 1f;
 
         [DllImport("dwmapi.dll")]
@@ -69,6 +75,7 @@ namespace DeviceBattery
             _fonts = new FontBag();
             Text = "设备电量 · 设置";
             StartPosition = FormStartPosition.CenterScreen;
+            // Design size for now; Load sets the scaled size.
             ClientSize = new Size(DesignWidth, DesignHeight);
             MinimumSize = new Size(DesignMinWidth, DesignMinHeight);
             ShowInTaskbar = false;
@@ -121,12 +128,14 @@ namespace DeviceBattery
             _color = MakeButton("选择…", 96);
             _color.Click += delegate { PickColor(); };
             icon.AddRow(MakeLabel("自定义颜色"), _color);
+            // The custom colour only applies while automatic colouring is off.
             _autoColor.CheckedChanged += delegate { _color.Enabled = !_autoColor.Checked; };
 
             _devicePage = AddPage("设备");
 
             _bar = new Panel();
             _bar.Dock = DockStyle.Bottom;
+            // Two rows: the buttons at y 10, 28 px high, and the footer text at y 40, 18 px high.
             _bar.Height = UiScale.Px(this, 64);
             Controls.Add(_bar);
             _status = new Label { Name = "status", BackColor = Color.Transparent, AutoEllipsis = true };
@@ -140,10 +149,14 @@ namespace DeviceBattery
             _close = MakeButton("关闭", 72);
             _close.Click += delegate { Close(); };
             _bar.Controls.AddRange(new Control[] { _status, _footer, _reset, _save, _close });
+            // Escape closes the window. There is no AcceptButton, so Enter in a text box does not
+            // save.
             CancelButton = _close;
 
             LoadValues();
             Restyle();
+            // Scaling waits for Load, when the handle exists, so FitFactor reads the DPI and work
+            // area of the monitor the window opens on.
             Load += delegate
             {
                 _scale = UiScale.FitFactor(this, new Size(DesignWidth, DesignHeight));
@@ -152,7 +165,10 @@ namespace DeviceBattery
                 LayoutControls();
             };
             Theme.Changed += OnThemeChanged;
+            // Theme.Changed is static; without this the closed form would stay reachable and keep
+            // being restyled.
             FormClosed += delegate { Theme.Changed -= OnThemeChanged; };
+            // The DWM frame colour needs a window handle, so it is applied once one exists.
             HandleCreated += delegate { ApplyWindowTheme(); };
         }
 
@@ -163,6 +179,8 @@ namespace DeviceBattery
             public NumericUpDown Order;
             public NumericUpDown Threshold;
             public SurfaceCheckBox Visible;
+            // The order shown when the row was built, possibly the snapshot's default rather than a
+            // stored value; a save writes the order only when the name or this number was changed.
             public int ShownOrder;
         }
 
@@ -184,11 +202,14 @@ namespace DeviceBattery
             _dndStart.Text = s.DndStart;
             _dndEnd.Text = s.DndEnd;
             _fullscreen.Checked = s.SuppressFullscreen;
+            // An unknown stored value selects the first item instead of leaving the box empty.
             _theme.SelectedIndex = Math.Max(0, Array.IndexOf(ThemeValues, Theme.NormalizeMode(s.ThemeMode)));
             _displayMode.SelectedIndex = Math.Max(0, Array.IndexOf(DisplayValues, s.DisplayMode));
             _iconStyle.SelectedIndex = Math.Max(0, Array.IndexOf(StyleValues, s.IconStyle));
+            // NumericUpDown throws on values outside its range, so the stored one is clamped first.
             _digitPercent.Value = Math.Max(40, Math.Min(90, s.DigitPercent));
             _autoColor.Checked = s.AutoColor;
+            // The swatch is always opaque, whatever alpha the stored ARGB carries.
             _color.Swatch = Color.FromArgb(255, Color.FromArgb(s.CustomColorArgb));
             _color.Enabled = !s.AutoColor;
             _showVoltage.Checked = s.ShowVoltage;
@@ -199,7 +220,11 @@ namespace DeviceBattery
         private void LoadDevices()
         {
             _rows.Clear();
+            // Disposing a control also removes it from the page, so the loop ends once the page is
+            // empty.
             while (_devicePage.Controls.Count > 0) _devicePage.Controls[0].Dispose();
+            // A device that is both in the snapshot and remembered is listed once, from the
+            // snapshot.
             var seen = new HashSet<string>(StringComparer.Ordinal);
             foreach (DeviceState d in _snapshot.Devices)
             {
@@ -209,9 +234,12 @@ namespace DeviceBattery
             foreach (KeyValuePair<string, DeviceRecord> pair in AppSettings.DeviceRecordsSnapshot())
             {
                 if (string.IsNullOrEmpty(pair.Key) || !seen.Add(pair.Key)) continue;
+                // A remembered device has no snapshot order, so 0 is shown unless an order is
+                // stored.
                 AddDevice(pair.Key, pair.Value.Name, pair.Value.Category, "上次出现 " + pair.Value.LastSeen, 0);
             }
             if (_rows.Count == 0) AddSection(_devicePage, "设备").AddRow(MakeLabel("还没有发现或记住任何设备。"));
+            // Before the handle exists, Load lays everything out.
             if (IsHandleCreated) LayoutControls();
         }
 
@@ -223,13 +251,14 @@ namespace DeviceBattery
             row.Name.Text = AppSettings.GetDeviceName(id) ?? "";
             section.AddRow(MakeLabel("名称（留空用原名）"), row.Name);
             row.Order = MakeNumber("order:" + id, -99, 99);
+            // Clamped to the box's range, which NumericUpDown would otherwise reject.
             row.ShownOrder = Math.Max(-99, Math.Min(99, AppSettings.GetDeviceOrder(id, order)));
             row.Order.Value = row.ShownOrder;
             section.AddRow(MakeLabel("排序（小的在前）"), row.Order);
             row.Threshold = MakeNumber("threshold:" + id, 0, 100);
             row.Threshold.Value = AppSettings.GetDeviceAlertThreshold(id);
             section.AddRow(MakeLabel("提醒电量（0 = 全局）"), row.Threshold);
-            row.Visible = MakeCheck("visible:" + id, "未连接时也显示在面板", section);
+            row.Visible = MakeCheck("visible:" + id, "读不到电量时也显示在面板", section);
             row.Visible.Checked = AppSettings.GetDeviceForceVisible(id);
             SurfaceButton forget = MakeButton("忘记此设备", 96);
             forget.Name = "forget:" + id;
@@ -240,6 +269,8 @@ namespace DeviceBattery
 
         private void Forget(string id)
         {
+            // Forgetting is saved at once, outside SaveSettings, and the list is rebuilt from what
+            // remains; the new rows then need the theme colours.
             AppSettings.ForgetDevice(id);
             AppSettings.Save();
             LoadDevices();
@@ -253,6 +284,8 @@ namespace DeviceBattery
         {
             List<int> levels = ParseLevels(_levels.Text);
             TimeSpan start, end;
+            // & rather than &&: both times are always parsed, so start and end are both assigned
+            // for the code below.
             bool timesValid = ParseTime(_dndStart.Text, out start) & ParseTime(_dndEnd.Text, out end);
             if (levels == null || !timesValid)
             {
@@ -263,6 +296,8 @@ namespace DeviceBattery
             SettingsData s = AppSettings.Current;
             bool refresh = (int)_refreshMinutes.Value != s.RefreshMinutes
                 || string.Join(",", levels) != string.Join(",", s.WarnLevels);
+            // Quiet hours are stored as two-digit hh:mm, so "7:30" is saved as "07:30". Changed
+            // quiet hours re-arm the one-time log warning about an unreadable time.
             string dndStart = start.ToString(@"hh\:mm"), dndEnd = end.ToString(@"hh\:mm");
             if (_dnd.Checked != s.DndEnabled || dndStart != s.DndStart || dndEnd != s.DndEnd) AppSettings.ResetDndParseWarning();
 
@@ -291,6 +326,7 @@ namespace DeviceBattery
             {
                 string name = row.Name.Text.Trim();
                 int order = (int)row.Order.Value, threshold = (int)row.Threshold.Value;
+                // Name and order are stored together, so a change to either writes both.
                 if (name != (AppSettings.GetDeviceName(row.Id) ?? "") || order != row.ShownOrder)
                 {
                     AppSettings.SetDeviceName(row.Id, name, order);
@@ -303,13 +339,18 @@ namespace DeviceBattery
                     refresh = true;
                 }
                 if (threshold != AppSettings.GetDeviceAlertThreshold(row.Id)) refresh = true;
+                // 0 means the global levels, so no per-device threshold is kept for it.
                 if (threshold > 0) thresholds[row.Id] = threshold;
             }
+            // The replace below also drops the thresholds of devices no longer listed, which counts
+            // as a change.
             if (thresholds.Count != s.DeviceAlertThresholds.Count) refresh = true;
             AppSettings.ReplaceDeviceAlertThresholds(thresholds);
             AppSettings.Save();
 
             SetStatus("已保存。", false);
+            // Switching portable mode writes the settings at their new place, so it comes after the
+            // save; a failure leaves the rest saved and the box back on the current mode.
             if (_portable.Checked != AppSettings.IsPortable && !AppSettings.SetPortable(_portable.Checked))
             {
                 SetStatus("其他设置已保存，但切换便携模式失败（详见日志）。", true);
@@ -324,6 +365,7 @@ namespace DeviceBattery
             if (MessageBox.Show(this, "把所有设置恢复为默认值？设备名称、排序、提醒电量和已记住的设备也会清除。", "设备电量",
                                 MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             AppSettings.ResetToDefaults();
+            // The defaults replace the quiet hours too, so the warning about them is re-armed.
             AppSettings.ResetDndParseWarning();
             LoadValues();
             Theme.Apply(AppSettings.Current.ThemeMode);
@@ -335,12 +377,14 @@ namespace DeviceBattery
         private void SetStatus(string text, bool error)
         {
             _status.Text = text;
+            // The tag remembers an error, so Restyle keeps the text red after a theme change.
             _status.Tag = error ? "error" : null;
             _status.ForeColor = error ? Theme.Red : Theme.Muted;
         }
 
         private void RaiseApplied(bool refresh)
         {
+            // Set before Applied is raised, so the handler can read it.
             NeedsImmediateRefresh = refresh;
             EventHandler handler = Applied;
             if (handler != null) handler(this, EventArgs.Empty);
@@ -350,12 +394,15 @@ namespace DeviceBattery
         private static List<int> ParseLevels(string text)
         {
             var result = new List<int>();
+            // The ASCII comma and the full-width comma of Chinese input both separate levels.
             foreach (string part in (text ?? "").Split(',', '，'))
             {
                 int value;
+                // NumberStyles.None takes digits only, so "+5", "-5" and "5.0" are refused.
                 if (!int.TryParse(part.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out value) || value < 1 || value > 100) return null;
                 if (!result.Contains(value)) result.Add(value);
             }
+            // Duplicates are dropped, highest first: "5, 20, 10, 20" gives 20, 10, 5.
             result.Sort();
             result.Reverse();
             return result;
@@ -363,6 +410,8 @@ namespace DeviceBattery
 
         private static bool ParseTime(string text, out TimeSpan value)
         {
+            // Hours may have one or two digits. Seconds are not accepted here, although AppSettings
+            // reads them in settings.json.
             return TimeSpan.TryParseExact((text ?? "").Trim(), new[] { @"h\:mm", @"hh\:mm" }, CultureInfo.InvariantCulture, out value);
         }
 
@@ -378,6 +427,7 @@ namespace DeviceBattery
 
         private void LayoutControls()
         {
+            // OnResize already runs from the constructor's ClientSize, before the bar exists.
             if (_bar == null) return;
             SuspendLayout();
             try
@@ -385,15 +435,19 @@ namespace DeviceBattery
                 int pad = Px(12);
                 foreach (TabPage page in _tabs.TabPages)
                 {
+                    // Sections are never narrower than 200 px; a narrower page scrolls sideways.
                     int width = Math.Max(Px(200), page.ClientSize.Width - pad * 2);
                     for (int pass = 0; pass < 2; pass++)
                     {
+                        // AutoScrollPosition.Y is zero or negative, so a scrolled page keeps its
+                        // sections in place.
                         int y = pad + page.AutoScrollPosition.Y;
                         foreach (Control c in page.Controls)
                         {
                             SettingsSection section = c as SettingsSection;
                             if (section == null) continue;
                             section.Location = new Point(pad, y);
+                            // 140 px is the label column shared by every row.
                             y += section.ApplyLayout(width, _scale, Px(140)) + pad;
                         }
                         // Content taller than the page gets a vertical scroll bar: narrower sections
@@ -403,6 +457,8 @@ namespace DeviceBattery
                     }
                 }
                 _bar.Height = Px(64);
+                // Buttons are right-aligned, 14 px from the edge and 8 px apart; the status text
+                // stops 12 px before Reset.
                 int right = _bar.ClientSize.Width - Px(14), top = Px(10), h = Px(28);
                 _close.SetBounds(right - _close.Width, top, _close.Width, h);
                 _save.SetBounds(_close.Left - Px(8) - _save.Width, top, _save.Width, h);
@@ -447,6 +503,8 @@ namespace DeviceBattery
         {
             foreach (Control c in parent.Controls)
             {
+                // TabPage and SettingsSection are Panels, so the walk reaches every row; sections
+                // are checked first to get the card colour.
                 if (c is SettingsSection) c.BackColor = Theme.Card;
                 else if (c is Panel) c.BackColor = Theme.Background;
                 else if (c is TextBox || c is ComboBox || c is NumericUpDown) c.BackColor = Theme.Input;
@@ -472,6 +530,7 @@ namespace DeviceBattery
 
         private static Label MakeLabel(string text)
         {
+            // "single" tells SettingsSection to keep the label on one line with an ellipsis.
             return new Label { Text = text, Tag = "single", BackColor = Color.Transparent };
         }
 
@@ -494,6 +553,8 @@ namespace DeviceBattery
 
         private static ComboBox MakeCombo(string name, params string[] items)
         {
+            // DropDownList allows only the listed items, so the index always maps to a stored
+            // value.
             ComboBox box = new ComboBox { Name = name, DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat };
             box.Items.AddRange(items);
             return box;
@@ -508,6 +569,8 @@ namespace DeviceBattery
         {
             if (!IsHandleCreated) return;
             int useDark = Theme.IsDark ? 1 : 0;
+            // 20 is DWMWA_USE_IMMERSIVE_DARK_MODE; Windows 10 builds before 20H1 used 19. Both are
+            // tried, and a failure is ignored.
             try { DwmSetWindowAttribute(Handle, 20, ref useDark, 4); }
             catch (Exception) { }
             try { DwmSetWindowAttribute(Handle, 19, ref useDark, 4); }

@@ -10,6 +10,8 @@ namespace DeviceBattery
     /// </summary>
     internal static class SingleInstance
     {
+        // Pipe names are machine-wide, unlike the session-local mutex, so the user name keeps the
+        // instances of two signed-in users apart.
         private static readonly string PipeName = "DeviceBatteryTray.SingleInstance." + Environment.UserName;
         private static volatile bool _stopping;
         private static Thread _listener;
@@ -35,6 +37,8 @@ namespace DeviceBattery
             {
                 using (var client = new NamedPipeClientStream(".", PipeName, PipeDirection.Out))
                 {
+                    // The running instance may be between two pipe instances in ListenLoop; Connect
+                    // waits up to two seconds for the next one.
                     client.Connect(2000);
                     client.WriteByte(1);
                     client.Flush();
@@ -71,6 +75,8 @@ namespace DeviceBattery
                     {
                         server.WaitForConnection();
                         if (_stopping) return;
+                        // -1 means the client closed without writing; only a written byte asks for
+                        // the panel.
                         if (server.ReadByte() < 0) continue;
                     }
                     Action handler = ShowRequested;

@@ -712,12 +712,13 @@ namespace DeviceBattery
             SetUiInterval(1000);
             _service.SetPanelOpen(true);
             // The form is made with its own snapshot. Applied only redraws and reads devices only
-            // when the form asks for it.
+            // when the form asks for it; the service applies names, order and visibility at
+            // discovery, so one is requested with the read.
             SettingsForm form = new SettingsForm(_service.GetSnapshot());
             form.Applied += delegate
             {
                 ApplySettingsChanged(false);      // 只重绘，不读设备
-                if (form.NeedsImmediateRefresh) _service.RequestRefreshAll();
+                if (form.NeedsImmediateRefresh) { _service.RequestDiscovery(); _service.RequestRefreshAll(); }
             };
             form.FormClosed += delegate
             {

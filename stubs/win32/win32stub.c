@@ -402,9 +402,11 @@ void HidD_GetHidGuid(GUID *guid) { *guid = HidGuid; }
 
 typedef struct { uint32_t Size; uint16_t VendorID, ProductID, VersionNumber; } HIDD_ATTRIBUTES;
 
-/* Looks up the device behind an open handle; sets *err when the handle or the device is gone. */
+/* Looks up the device behind an open handle, in the machine file as it is now; sets *err when the
+   handle or the device is gone. */
 static device_t *device_of(void *h, handle_t **out, int *err)
 {
+    refresh();
     handle_t *d = get_handle(h, H_DEVICE);
     if (!d) { *err = 6; return NULL; }              /* ERROR_INVALID_HANDLE */
     device_t *dev = find_device(d->path);

@@ -62,12 +62,13 @@ namespace DeviceBattery.Tests
             TestSupport.NewSettingsFolder();
             string path = TestSupport.UseMachine(Path.Combine(Path.GetTempPath(), "devicebattery-tests", Guid.NewGuid().ToString("N") + ".txt"));
             WriteMachine(path, string.Format(MouseA, 60) + MouseB, 1);
-            AppSettings.Current.DeviceOrder["bt:D43A2C517E02"] = -1;
+            // The saved name would sort last; the saved order still puts the device first.
+            AppSettings.SetDeviceName("bt:D43A2C517E02", "Z Mouse", -1);
             using (BatteryService service = new BatteryService())
             {
                 service.Start(false);
                 DeviceState first = WaitFor(service, d => true);
-                Assert.Equal("B Mouse", first.DisplayName);
+                Assert.Equal("Z Mouse", first.DisplayName);
             }
         }
     }

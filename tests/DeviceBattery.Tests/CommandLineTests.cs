@@ -37,6 +37,8 @@ namespace DeviceBattery.Tests
         /// <summary>Presses the message box's OK button on the test display until the program ends; returns the exit code.</summary>
         private int RunAndCloseMessageBox(string machine, params string[] arguments)
         {
+            // OK buttons that other tests' windows left on the display are not this program's.
+            var others = new HashSet<string>(Xdotool("search --name ^OK$").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
             using (Process process = Start(machine, arguments))
             {
                 try
@@ -44,12 +46,13 @@ namespace DeviceBattery.Tests
                     bool pressed = false;
                     for (int i = 0; i < 60 && !process.HasExited; i++)
                     {
-                        // A key sent before the box can take it is lost, so it is sent again until the box closes.
-                        string button = Xdotool("search --name ^OK$").Trim();
-                        if (button.Length > 0)
+                        // The key goes to the button's own window, whichever window has the focus; one sent
+                        // before the box can take it is lost, so it is sent again until the box closes.
+                        foreach (string button in Xdotool("search --name ^OK$").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
                         {
+                            if (others.Contains(button)) continue;
                             pressed = true;
-                            Xdotool("windowfocus " + button.Split('\n')[0] + " key Return");
+                            Xdotool("key --window " + button + " Return");
                         }
                         process.WaitForExit(500);
                     }

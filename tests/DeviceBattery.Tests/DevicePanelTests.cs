@@ -92,6 +92,10 @@ namespace DeviceBattery.Tests
             Rectangle area = Screen.PrimaryScreen.WorkingArea;
             using (DevicePanel panel = new DevicePanel())
             {
+                panel.ShowNearCursor();
+                Point nearCursor = panel.Location;
+                panel.HidePanel();
+
                 AppSettings.Current.PanelPositionSaved = true;
                 AppSettings.Current.PanelX = area.Left + 20;
                 AppSettings.Current.PanelY = area.Top + 30;
@@ -99,11 +103,11 @@ namespace DeviceBattery.Tests
                 Assert.Equal(new Point(area.Left + 20, area.Top + 30), panel.Location);
                 panel.HidePanel();
 
+                // Off every screen, the place near the cursor is used, as with no stored position.
                 AppSettings.Current.PanelX = -40000;
                 AppSettings.Current.PanelY = -40000;
                 panel.ShowNearCursor();
-                Rectangle bounds = panel.Bounds;
-                Assert.Contains(Screen.AllScreens, s => s.WorkingArea.Contains(bounds));
+                Assert.Equal(nearCursor, panel.Location);
                 panel.HidePanel();
             }
         }

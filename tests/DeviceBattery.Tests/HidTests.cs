@@ -35,8 +35,8 @@ namespace DeviceBattery.Tests
             TestSupport.UseMachine("hid-devices.txt");
             var source = new LogitechHidppSource();
             HidppDevice device = source.Find(HidEnumerator.FindAll()).Single();
-            Assert.Equal("G502 LIGHTSPEED", device.Name);
-            Assert.Equal(DeviceCategory.Mouse, device.Category);
+            Assert.Equal("MX Keys Mini", device.Name);
+            Assert.Equal(DeviceCategory.Keyboard, device.Category);
             Assert.Equal(85, source.Read(device, 600).Percent);
         }
 

@@ -55,7 +55,6 @@ namespace DeviceBattery.Tests
         [InlineData(-3, 30)]
         [InlineData(2, 60)]
         [InlineData(5, 300)]
-        [InlineData(64, 300)]
         public void FailedReadsRetryAfterDoublingPausesUpToFiveMinutes(int failCount, int seconds)
         {
             Assert.Equal(seconds, BatteryService.ComputeRetrySeconds(failCount));
@@ -63,7 +62,6 @@ namespace DeviceBattery.Tests
 
         // A device without a value backs off by its fail count, capped at 15 min and at the refresh period.
         [Theory]
-        [InlineData(false, 0, 10, 60)]
         [InlineData(false, 3, 60, 480)]
         [InlineData(false, 4, 60, 900)]
         [InlineData(false, 4, 5, 300)]

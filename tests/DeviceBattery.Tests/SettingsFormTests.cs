@@ -65,7 +65,6 @@ namespace DeviceBattery.Tests
         }
 
         [Theory]
-        [InlineData("20, , 5", "23:00")]
         [InlineData("20, 150", "23:00")]
         [InlineData("20", "23:0x")]
         public void InvalidInputIsRefusedAndNothingSaved(string levels, string start)

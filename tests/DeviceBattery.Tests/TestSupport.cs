@@ -1,5 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 // The program keeps process-wide state (AppSettings.Current, the machine file), so tests run one at a time.
@@ -31,6 +35,30 @@ namespace DeviceBattery.Tests
             string path = Path.IsPathRooted(name) ? name : Path.Combine(OutputDirectory, "machines", name);
             Environment.SetEnvironmentVariable("DEVICEBATTERY_MACHINE", path);
             return path;
+        }
+
+        /// <summary>Runs the message loop until done() holds or the time is up.</summary>
+        public static bool PumpUntil(Func<bool> done, int milliseconds)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < milliseconds)
+            {
+                Application.DoEvents();
+                if (done()) return true;
+                Thread.Sleep(20);
+            }
+            return false;
+        }
+
+        public static object Field(object owner, string name)
+        {
+            return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
+        /// <summary>Ends the tray as its 退出 menu item does.</summary>
+        public static void Exit(TrayApp app)
+        {
+            typeof(TrayApp).GetMethod("ExitApp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app, null);
         }
     }
 }

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
+using static DeviceBattery.Tests.TestSupport;
 
 namespace DeviceBattery.Tests
 {
@@ -94,7 +95,7 @@ namespace DeviceBattery.Tests
         }
 
         [Fact]
-        public void ThemeSavedInSettingsRecoloursMenuPanelAndIcon()
+        public void ThemeAndNameSavedInSettingsShowAtOnce()
         {
             TrayApp app = Start("trayapp-devices.txt", "aggregate");
             try
@@ -109,6 +110,7 @@ namespace DeviceBattery.Tests
                 Item(tray.ContextMenuStrip.Items, "设置…").PerformClick();
                 SettingsForm form = Application.OpenForms.OfType<SettingsForm>().Single();
                 ((ComboBox)form.Controls.Find("themeMode", true)[0]).SelectedIndex = 1;
+                form.Controls.Find("name:bt:D43A2C517E01", true)[0].Text = "我的鼠标";
                 ((Button)form.Controls.Find("save", true)[0]).PerformClick();
 
                 Assert.False(Theme.IsDark);
@@ -116,6 +118,9 @@ namespace DeviceBattery.Tests
                 Assert.NotEqual(darkPanel, panel.BackColor);
                 Assert.Equal("40", IconText(tray));
                 Assert.NotEqual(darkIcon, tray.Tag);
+                // The new name reaches the open panel without waiting for the next discovery.
+                var cards = (List<DeviceCard>)Field(panel, "_cards");
+                Assert.True(PumpUntil(() => cards.Any(c => c.Text.Contains("我的鼠标")), 10000));
             }
             finally
             {
@@ -174,16 +179,6 @@ namespace DeviceBattery.Tests
             return Path.Combine(TestSupport.OutputDirectory, "machines", name);
         }
 
-        private static void Exit(TrayApp app)
-        {
-            typeof(TrayApp).GetMethod("ExitApp", Private).Invoke(app, null);
-        }
-
-        private static object Field(object owner, string name)
-        {
-            return owner.GetType().GetField(name, Private).GetValue(owner);
-        }
-
         private static ToolStripMenuItem Item(ToolStripItemCollection items, string prefix)
         {
             return items.OfType<ToolStripMenuItem>().First(i => i.Text.StartsWith(prefix));
@@ -194,18 +189,6 @@ namespace DeviceBattery.Tests
         {
             string tag = icon.Tag as string;
             return tag == null ? null : tag.Split('|')[1];
-        }
-
-        private static bool PumpUntil(Func<bool> done, int milliseconds)
-        {
-            Stopwatch watch = Stopwatch.StartNew();
-            while (watch.ElapsedMilliseconds < milliseconds)
-            {
-                Application.DoEvents();
-                if (done()) return true;
-                Thread.Sleep(20);
-            }
-            return false;
         }
     }
 }

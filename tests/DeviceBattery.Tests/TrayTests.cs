@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static DeviceBattery.Tests.TestSupport;
 
 namespace DeviceBattery.Tests
 {
@@ -90,28 +91,6 @@ namespace DeviceBattery.Tests
             AppSettings.Current.FirstRunHintShown = true;
             AppSettings.Save();
             return new TrayApp();
-        }
-
-        private static void Exit(TrayApp app)
-        {
-            typeof(TrayApp).GetMethod("ExitApp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app, null);
-        }
-
-        private static object Field(object owner, string name)
-        {
-            return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
-        }
-
-        private static bool PumpUntil(Func<bool> done, int milliseconds)
-        {
-            Stopwatch watch = Stopwatch.StartNew();
-            while (watch.ElapsedMilliseconds < milliseconds)
-            {
-                Application.DoEvents();
-                if (done()) return true;
-                Thread.Sleep(20);
-            }
-            return false;
         }
 
         private static Bitmap Pixels(string text, Color color, bool dim)
