@@ -530,15 +530,18 @@ namespace Windows.Devices.Enumeration
     }
 
     /// <summary>
-    /// Checks the machine file every second: first every device selected is Added and the enumeration
-    /// completes, then a device that appears is Added, one that goes is Removed, one whose name or
-    /// connection changes is Updated.
+    /// Checks the machine file every second: first every device selected at Start is Added and the
+    /// enumeration completes, then a device that appears is Added, one that goes is Removed, one whose
+    /// name or connection changes is Updated. A change made after Start is reported even when the
+    /// first check comes late.
     /// </summary>
     public sealed class DeviceWatcher
     {
         private readonly string _selector;
         private readonly object _gate = new object();
         private Dictionary<string, string> _known = new Dictionary<string, string>();
+        private List<DeviceInformation> _atStart;
+        private Dictionary<string, string> _stateAtStart;
         private Timer _timer;
 
         internal DeviceWatcher(string selector)
@@ -556,6 +559,9 @@ namespace Windows.Devices.Enumeration
             lock (_gate)
             {
                 _known = null;
+                try { _atStart = BtMachine.Select(_selector); }
+                catch (Exception) { _atStart = new List<DeviceInformation>(); }
+                _stateAtStart = State(_atStart);
                 _timer = new Timer(Check, null, 0, 1000);
             }
         }
@@ -578,12 +584,15 @@ namespace Windows.Devices.Enumeration
                 List<DeviceInformation> devices;
                 try { devices = BtMachine.Select(_selector); }
                 catch (Exception) { return; }
-                bool first = _known == null;
-                if (first) _known = new Dictionary<string, string>();
-                Dictionary<string, string> now = new Dictionary<string, string>();
+                if (_known == null)
+                {
+                    _known = _stateAtStart;
+                    foreach (DeviceInformation info in _atStart) Raise(Added, info);
+                    Raise(EnumerationCompleted, null);
+                }
+                Dictionary<string, string> now = State(devices);
                 foreach (DeviceInformation info in devices)
                 {
-                    now[info.Id] = info.Name + "|" + BtMachine.Connected(info.Item);
                     string before;
                     if (!_known.TryGetValue(info.Id, out before)) Raise(Added, info);
                     else if (before != now[info.Id]) Raise(Updated, new DeviceInformationUpdate());
@@ -591,12 +600,18 @@ namespace Windows.Devices.Enumeration
                 foreach (string id in _known.Keys)
                     if (!now.ContainsKey(id)) Raise(Removed, new DeviceInformationUpdate());
                 _known = now;
-                if (first) Raise(EnumerationCompleted, null);
             }
             finally
             {
                 Monitor.Exit(_gate);
             }
+        }
+
+        private static Dictionary<string, string> State(List<DeviceInformation> devices)
+        {
+            Dictionary<string, string> state = new Dictionary<string, string>();
+            foreach (DeviceInformation info in devices) state[info.Id] = info.Name + "|" + BtMachine.Connected(info.Item);
+            return state;
         }
 
         private void Raise<T>(TypedEventHandler<DeviceWatcher, T> handler, T args)
