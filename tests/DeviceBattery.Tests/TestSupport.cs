@@ -37,6 +37,18 @@ namespace DeviceBattery.Tests
             return path;
         }
 
+        /// <summary>Starts the tray on a machine file (a name in machines/ gets a fresh settings folder), dark, past the first-run hint.</summary>
+        public static TrayApp StartTray(string machine, string displayMode)
+        {
+            if (!Path.IsPathRooted(machine)) NewSettingsFolder();
+            UseMachine(machine);
+            AppSettings.Current.FirstRunHintShown = true;
+            AppSettings.Current.DisplayMode = displayMode;
+            AppSettings.Current.ThemeMode = "dark";
+            AppSettings.Save();
+            return new TrayApp();
+        }
+
         /// <summary>Runs the message loop until done() holds or the time is up.</summary>
         public static bool PumpUntil(Func<bool> done, int milliseconds)
         {

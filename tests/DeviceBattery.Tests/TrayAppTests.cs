@@ -19,7 +19,7 @@ namespace DeviceBattery.Tests
         [Fact]
         public void MenuShowsStatusSwitchesTrayDeviceTogglesAutostartAndExits()
         {
-            TrayApp app = Start("trayapp-devices.txt", "aggregate");
+            TrayApp app = StartTray("trayapp-devices.txt", "aggregate");
             NotifyIcon tray = (NotifyIcon)Field(app, "_tray");
             bool enabled = AutoStart.IsEnabled();
             try
@@ -52,7 +52,7 @@ namespace DeviceBattery.Tests
         [Fact]
         public void SeparateModeShowsOneIconPerDeviceUpToFour()
         {
-            TrayApp app = Start("trayapp-devices.txt", "separate");
+            TrayApp app = StartTray("trayapp-devices.txt", "separate");
             try
             {
                 var icons = (List<NotifyIcon>)Field(app, "_separate");
@@ -97,7 +97,7 @@ namespace DeviceBattery.Tests
         [Fact]
         public void ThemeAndNameSavedInSettingsShowAtOnce()
         {
-            TrayApp app = Start("trayapp-devices.txt", "aggregate");
+            TrayApp app = StartTray("trayapp-devices.txt", "aggregate");
             try
             {
                 NotifyIcon tray = (NotifyIcon)Field(app, "_tray");
@@ -133,7 +133,7 @@ namespace DeviceBattery.Tests
         {
             string machine = Path.Combine(TestSupport.NewSettingsFolder(), "machine.txt");
             File.Copy(MachineFile("trayapp-change.txt"), machine);
-            TrayApp app = Start(machine, "aggregate");
+            TrayApp app = StartTray(machine, "aggregate");
             try
             {
                 var service = (BatteryService)Field(app, "_service");
@@ -161,17 +161,6 @@ namespace DeviceBattery.Tests
             {
                 Exit(app);
             }
-        }
-
-        private static TrayApp Start(string machine, string displayMode)
-        {
-            if (!Path.IsPathRooted(machine)) TestSupport.NewSettingsFolder();
-            TestSupport.UseMachine(machine);
-            AppSettings.Current.FirstRunHintShown = true;
-            AppSettings.Current.DisplayMode = displayMode;
-            AppSettings.Current.ThemeMode = "dark";
-            AppSettings.Save();
-            return new TrayApp();
         }
 
         private static string MachineFile(string name)

@@ -15,7 +15,7 @@ namespace DeviceBattery.Tests
         [Fact]
         public void SecondLaunchTogglesTheRunningPanel()
         {
-            TrayApp app = StartTray("tray-desktop.txt");
+            TrayApp app = StartTray("tray-desktop.txt", "aggregate");
             try
             {
                 var panel = (Control)Field(app, "_panel");
@@ -49,7 +49,7 @@ namespace DeviceBattery.Tests
         [InlineData("tray-desktop.txt", 1)]
         public void LowBatteryBalloonIsHeldBackOverFullScreenApps(string machine, int balloons)
         {
-            TrayApp app = StartTray(machine);
+            TrayApp app = StartTray(machine, "aggregate");
             try
             {
                 var service = (BatteryService)Field(app, "_service");
@@ -82,15 +82,6 @@ namespace DeviceBattery.Tests
             {
                 Assert.Equal(polls, (bool)shouldQuery.Invoke(service, null));
             }
-        }
-
-        private static TrayApp StartTray(string machine)
-        {
-            TestSupport.NewSettingsFolder();
-            TestSupport.UseMachine(machine);
-            AppSettings.Current.FirstRunHintShown = true;
-            AppSettings.Save();
-            return new TrayApp();
         }
 
         private static Bitmap Pixels(string text, Color color, bool dim)
