@@ -58,7 +58,8 @@ namespace DeviceBattery
             _worker.Start();
             try { _watcher.Start(delegate { RequestDiscovery(); }); }
             catch (Exception ex) { Log.Warn("蓝牙设备监听启动失败：" + ex.Message); }
-            _wake.Set();
+            // On autostart no wake is set, so the worker's settle wait runs its full time.
+            if (!startedByAutostart) _wake.Set();
         }
 
         public void Stop()
@@ -508,7 +509,7 @@ namespace DeviceBattery
                 {
                     HidDeviceInfo kb = genericKeyboards[i];
                     if (kb == null) continue;
-                    if (knownKeyboards.Contains(kb.VendorId + ":" + kb.ProductId)) continue;
+                    if (knownKeyboards.Contains(kb.VendorId + ":" + kb.ProductId) || MatchesHidppDevice(hidppList, kb)) continue;
                     DeviceState d = new DeviceState();
                     d.Id = "kbd:" + kb.ShortId;
                     d.Category = DeviceCategory.Keyboard;
@@ -604,33 +605,37 @@ namespace DeviceBattery
 
             // Devices from the previous list that were not found this time are kept as
             // disconnected entries, except headsets while another headset is listed.
-            foreach (KeyValuePair<string, DeviceState> kv in oldMap)
+            // The entries are still in _devices, so they change under the lock that GetSnapshot takes.
+            lock (_gate)
             {
-                DeviceState d = kv.Value;
-                bool stillPresent = false;
-                for (int i = 0; i < found.Count; i++)
-                    if (string.Equals(found[i].Id, d.Id, StringComparison.Ordinal)) { stillPresent = true; break; }
-                if (stillPresent) continue;
-
-                if (d.Category == DeviceCategory.Headset && hasHeadset)
-                    continue;
-
-                d.Connected = false;
-                d.Status = d.Transport == TransportKind.BluetoothLe || d.Transport == TransportKind.BluetoothClassic
-                    ? (btRaw != null && btRaw.RadioKnown && !btRaw.RadioOn ? DeviceStatus.BluetoothOff : DeviceStatus.Offline)
-                    : DeviceStatus.Offline;
-                d.StatusDetail = d.Status == DeviceStatus.BluetoothOff ? "蓝牙已关闭" : "设备未连接";
-
-                // A value last seen 24 hours or more ago is dropped, so an old percent is not
-                // shown for a device that is gone.
-                if (d.LastSeen != DateTime.MinValue && (DateTime.Now - d.LastSeen).TotalHours >= 24 && d.HasValue)
+                foreach (KeyValuePair<string, DeviceState> kv in oldMap)
                 {
-                    d.LastReading = new BatteryReading();
-                    d.StatusDetail = "最后读数已超过 24 小时，已清除";
-                    d.LastError = d.StatusDetail;
+                    DeviceState d = kv.Value;
+                    bool stillPresent = false;
+                    for (int i = 0; i < found.Count; i++)
+                        if (string.Equals(found[i].Id, d.Id, StringComparison.Ordinal)) { stillPresent = true; break; }
+                    if (stillPresent) continue;
+
+                    if (d.Category == DeviceCategory.Headset && hasHeadset)
+                        continue;
+
+                    d.Connected = false;
+                    d.Status = d.Transport == TransportKind.BluetoothLe || d.Transport == TransportKind.BluetoothClassic
+                        ? (btRaw != null && btRaw.RadioKnown && !btRaw.RadioOn ? DeviceStatus.BluetoothOff : DeviceStatus.Offline)
+                        : DeviceStatus.Offline;
+                    d.StatusDetail = d.Status == DeviceStatus.BluetoothOff ? "蓝牙已关闭" : "设备未连接";
+
+                    // A value last seen 24 hours or more ago is dropped, so an old percent is not
+                    // shown for a device that is gone.
+                    if (d.LastSeen != DateTime.MinValue && (DateTime.Now - d.LastSeen).TotalHours >= 24 && d.HasValue)
+                    {
+                        d.LastReading = new BatteryReading();
+                        d.StatusDetail = "最后读数已超过 24 小时，已清除";
+                        d.LastError = d.StatusDetail;
+                    }
+                    d.NextDue = DateTime.Now.AddMinutes(5);
+                    found.Add(d);
                 }
-                d.NextDue = DateTime.Now.AddMinutes(5);
-                found.Add(d);
             }
 
             // Decide whether any connected device has monitoring state that must reset immediately.

@@ -363,11 +363,14 @@ namespace DeviceBattery
                                 byte value = reader.ReadByte();
                                 // Only bytes 0 through 100 are kept as percentages. Out-of-range
                                 // values are ignored, and a label is read only for accepted
-                                // values, so values and labels stay index-aligned.
+                                // values; a label whose read times out is added as null, so
+                                // values and labels stay index-aligned.
                                 if (value <= 100)
                                 {
                                     values.Add(value);
-                                    labels.Add(ReadUserDescription(characteristic, deadline));
+                                    string label = null;
+                                    try { label = ReadUserDescription(characteristic, deadline); }
+                                    finally { labels.Add(label); }
                                 }
                             }
                             catch (Exception ex)

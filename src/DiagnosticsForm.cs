@@ -197,7 +197,7 @@ namespace DeviceBattery
             }
             int minLeft = secondaryRight + UiScale.Px(this, 8);
             if (x < minLeft)
-                x = System.Math.Max(0, _bottomBar.ClientSize.Width - _closeButton.Width - UiScale.Px(this, 2));
+                x = System.Math.Max(minLeft, _bottomBar.ClientSize.Width - _closeButton.Width - UiScale.Px(this, 2));
             // Centers the button vertically. Example: bar 46, button 28 gives y = 9; a bar shorter
             // than the button gives 0.
             int y = System.Math.Max(0, (_bottomBar.ClientSize.Height - _closeButton.Height) / 2);

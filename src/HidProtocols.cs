@@ -587,8 +587,8 @@ namespace DeviceBattery
 
         private BatteryReading ReadHeadset(HidConnection connection, HidDeviceInfo info, Model model, int timeoutMs)
         {
-            // The Nova Pro kind sends with report id 0x06. All other headsets use report id 0x00,
-            // and byte 1 carries the 0xB0 query.
+            // The Nova Pro kind sends and answers with report id 0x06. All other headsets use
+            // report id 0x00, byte 1 carries the 0xB0 query, and their replies start with 0xB0.
             byte reportId = model.Kind == Kind.NovaPro ? ReportNovaPro : (byte)0x00;
             // A reported output length under 3 is treated as unknown, and 64 bytes are used
             // instead.
@@ -602,7 +602,7 @@ namespace DeviceBattery
                 return Failure("写入赛睿接收器失败");
             }
 
-            byte[] reply = WaitReport(connection, info, ReportHeadsets, timeoutMs);
+            byte[] reply = WaitReport(connection, info, model.Kind == Kind.NovaPro ? ReportNovaPro : ReportHeadsets, timeoutMs);
             if (reply == null)
             {
                 return Failure("赛睿接收器没有应答（耳机可能已关机）");

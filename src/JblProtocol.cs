@@ -51,7 +51,7 @@ namespace DeviceBattery
                 }
 
                 // Wait for the headset's next broadcast; listening is all there is to do.
-                int budget = Math.Max(ListenMs, Math.Min(timeoutMs, ListenMs));
+                int budget = Math.Max(ListenMs, timeoutMs);
                 int deadline = Environment.TickCount + budget;
 
                 // Each read waits at most SliceMs, so the loop overshoots the deadline by up to

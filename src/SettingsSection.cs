@@ -42,8 +42,9 @@ namespace DeviceBattery
                 Control[] row=_rows[r]; bool labelRow=labelColumn>0&&row.Length==1&&(row[0] is CheckBox||row[0] is RadioButton);int x=labelRow?pad+labelColumn+gapX:pad;int rowH=0;
                 var heights=new int[row.Length];var widths=new int[row.Length];int fixedW=0,flexCount=0,minButtonW=UiScale.Scale(48,factor);
                 // Buttons keep their own width, at least the minimum button width. Labels take no
-                // flexible share. Every other control splits what remains equally.
-                foreach(Control control in row)if(control!=null&&!(control is Label)){if(control is SurfaceButton)fixedW+=Math.Max(minButtonW,control.Width);else flexCount++;}
+                // flexible share; without a label column a label beside others keeps its own width.
+                // Every other control splits what remains equally.
+                foreach(Control control in row)if(control!=null&&!(control is Label)){if(control is SurfaceButton)fixedW+=Math.Max(minButtonW,control.Width);else flexCount++;}else if(control!=null&&labelColumn<=0&&row.Length>1)fixedW+=control.PreferredSize.Width;
                 int gaps=Math.Max(0,row.Length-1)*gapX;if(labelRow)gaps+=gapX;
                 // Flexible controls never drop below the minimum button width, so a crowded row
                 // can run past contentW. Example at factor 1: contentW 400, labelColumn 120, label
@@ -53,8 +54,8 @@ namespace DeviceBattery
                 for(int i=0;i<row.Length;i++)
                 {
                     Control c=row[i];if(c==null)continue;
-                    if(c is Label) widths[i]=row.Length==1?contentW:labelColumn;
-                    else if(c is SurfaceButton) widths[i]=Math.Min(c.Width,Math.Max(minButtonW,available));
+                    if(c is Label) widths[i]=row.Length==1?contentW:labelColumn>0?labelColumn:c.PreferredSize.Width;
+                    else if(c is SurfaceButton) widths[i]=Math.Min(Math.Max(minButtonW,c.Width),Math.Max(minButtonW,available));
                     else widths[i]=flexW;
                     if(c is Label||c is CheckBox||c is RadioButton)c.Height=1;
                 }
@@ -65,7 +66,7 @@ namespace DeviceBattery
                     // is measured from a tall CJK glyph plus Latin letters. Other labels wrap at
                     // their width. Turning AutoSize off and on again makes them measure again.
                     if(c is Label){ var label=(Label)c;if(string.Equals(label.Tag as string,"single")){label.AutoSize=false;label.AutoEllipsis=true;label.MaximumSize=Size.Empty;label.Width=widths[i];label.Height=TextRenderer.MeasureText("国Ag",label.Font).Height;heights[i]=label.Height;} else {label.AutoSize=false;label.MaximumSize=new Size(widths[i],0);label.AutoSize=true;heights[i]=label.Height;} }
-                    else if(c is CheckBox){var cb=(CheckBox)c;cb.AutoSize=false;cb.Width=widths[i];cb.Height=UiScale.Scale(24,factor);heights[i]=cb.Height;}
+                    else if(c is CheckBox||c is RadioButton){var cb=(ButtonBase)c;cb.AutoSize=false;cb.Width=widths[i];cb.Height=UiScale.Scale(24,factor);heights[i]=cb.Height;}
                     else {c.Width=widths[i];heights[i]=c.Height;}
                     if(heights[i]>rowH)rowH=heights[i];
                 }

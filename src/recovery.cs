@@ -701,7 +701,7 @@ namespace DeviceBattery
                 // not parse, the time stays MinValue and a generic message is used, but the
                 // function still returns true.
                 DateTime.TryParse(firstLine.Trim(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out ts);
-                detail = ts == DateTime.MinValue ? "上次运行没有正常结束（标记文件存在）" : "上次退出时间：" + ts.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                detail = ts == DateTime.MinValue ? "上次运行没有正常结束（标记文件存在）" : "上次启动时间：" + ts.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                 return true;
             }
             catch (Exception) { return false; }

@@ -434,7 +434,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
                 List<GattDescriptor> descriptors = new List<GattDescriptor>();
                 string description = _item.Get("desc");
                 if (description != null && descriptorUuid == UserDescriptionUuid)
-                    descriptors.Add(new GattDescriptor(Encoding.UTF8.GetBytes(description)));
+                    descriptors.Add(new GattDescriptor(Encoding.UTF8.GetBytes(description), _item.Get("descread") != "silent"));
                 return new GattDescriptorsResult { Status = GattCommunicationStatus.Success, Descriptors = descriptors.AsReadOnly() };
             });
         }
@@ -478,14 +478,18 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     public sealed class GattDescriptor
     {
         private readonly byte[] _value;
+        private readonly bool _answers;
 
-        internal GattDescriptor(byte[] value)
+        internal GattDescriptor(byte[] value, bool answers)
         {
             _value = value;
+            _answers = answers;
         }
 
+        /// <summary>A descriptor that does not answer never completes its read, so the caller's wait times out.</summary>
         public IAsyncOperation<GattReadResult> ReadValueAsync(BluetoothCacheMode cacheMode)
         {
+            if (!_answers) return new AsyncOperation<GattReadResult>(new TaskCompletionSource<GattReadResult>().Task);
             return Async.Run(() => new GattReadResult { Status = GattCommunicationStatus.Success, Value = new ByteBuffer(_value) });
         }
     }

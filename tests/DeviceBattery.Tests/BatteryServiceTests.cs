@@ -57,6 +57,22 @@ namespace DeviceBattery.Tests
         }
 
         [Fact]
+        public void AutostartWaitsBeforeDiscoveryUntilARefreshIsAsked()
+        {
+            TestSupport.NewSettingsFolder();
+            TestSupport.UseMachine("cli-one.txt");
+            using (BatteryService service = new BatteryService())
+            {
+                service.Start(true);
+                // The first pass of the worker waits up to 5 s; the settle wait holds discovery for 18 s.
+                Thread.Sleep(8000);
+                Assert.False(service.HasDiscovered);
+                service.RequestRefreshAll();
+                Assert.True(SpinWait.SpinUntil(() => service.HasDiscovered, 20000));
+            }
+        }
+
+        [Fact]
         public void SavedOrderAndNameDecideTheListOrder()
         {
             TestSupport.NewSettingsFolder();

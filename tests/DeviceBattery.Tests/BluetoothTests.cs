@@ -36,6 +36,15 @@ namespace DeviceBattery.Tests
         }
 
         [Fact]
+        public void DescriptionThatDoesNotAnswerLeavesTheOthersWithTheirLevels()
+        {
+            DeviceState buds = Read("bt-devices.txt", "Pixel Buds Pro", d => d.HasValue);
+            Assert.Equal(82, buds.LastReading.LeftPercent);
+            Assert.Equal(78, buds.LastReading.RightPercent);
+            Assert.Equal(78, buds.PercentOrZero);
+        }
+
+        [Fact]
         public void ClassicHeadsetIsListedAsUnsupported()
         {
             DeviceState headset = Read("bt-devices.txt", "WH-1000XM4", d => true);

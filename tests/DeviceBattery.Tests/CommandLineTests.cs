@@ -20,7 +20,7 @@ namespace DeviceBattery.Tests
 
         public void Dispose()
         {
-            foreach (string name in new[] { "portable.txt", "settings.json", "device-battery-once.json", "autostart-result.txt" })
+            foreach (string name in new[] { "portable.txt", "settings.json", "device-battery-once.json", "autostart-result.txt", "设备电量.cmd" })
                 File.Delete(Path.Combine(TestSupport.OutputDirectory, name));
         }
 
@@ -138,6 +138,19 @@ namespace DeviceBattery.Tests
             Assert.Equal(0, Run("cli-empty.txt", out output, "--autostart", "off"));
             Assert.Equal("OK off", output.Trim());
             Assert.DoesNotContain("DeviceBatteryTray", File.Exists(runValues) ? File.ReadAllText(runValues) : "");
+        }
+
+        [Fact]
+        public void AutostartOffRemovesTheCmdLauncher()
+        {
+            // The launcher that enabling writes when neither the Run value nor a shortcut can be made.
+            // Mono's startup folder is "", so it stands in the working folder.
+            string launcher = Path.Combine(TestSupport.OutputDirectory, "设备电量.cmd");
+            File.WriteAllText(launcher, "@echo off\r\n");
+            string output;
+            Assert.Equal(0, Run("cli-empty.txt", out output, "--autostart", "off"));
+            Assert.Equal("OK off", output.Trim());
+            Assert.False(File.Exists(launcher));
         }
 
         [Fact]

@@ -125,5 +125,17 @@ namespace DeviceBattery.Tests
             Assert.Null(AppSettings.GetDeviceName("dev2"));
             Assert.Equal(0, AppSettings.GetDeviceAlertThreshold("dev2"));
         }
+
+        [Fact]
+        public void RadioButtonBesideALabelKeepsItsRowHeight()
+        {
+            using (SettingsSection section = new SettingsSection("托盘"))
+            {
+                RadioButton radio = new RadioButton { Text = "自动" };
+                section.AddRow(new Label { Text = "托盘显示" }, radio);
+                section.ApplyLayout(400, 1f, 120);
+                Assert.Equal(24, radio.Height);
+            }
+        }
     }
 }
