@@ -604,7 +604,8 @@ namespace DeviceBattery
                 if (found[i].Category == DeviceCategory.Headset) { hasHeadset = true; break; }
 
             // Devices from the previous list that were not found this time are kept as
-            // disconnected entries, except headsets while another headset is listed.
+            // disconnected entries, except headsets while another headset is listed. They are
+            // looked up by key, so an ATK entry carried over to its new id counts as found.
             // The entries are still in _devices, so they change under the lock that GetSnapshot takes.
             lock (_gate)
             {
@@ -613,7 +614,7 @@ namespace DeviceBattery
                     DeviceState d = kv.Value;
                     bool stillPresent = false;
                     for (int i = 0; i < found.Count; i++)
-                        if (string.Equals(found[i].Id, d.Id, StringComparison.Ordinal)) { stillPresent = true; break; }
+                        if (string.Equals(found[i].Id, kv.Key, StringComparison.Ordinal)) { stillPresent = true; break; }
                     if (stillPresent) continue;
 
                     if (d.Category == DeviceCategory.Headset && hasHeadset)

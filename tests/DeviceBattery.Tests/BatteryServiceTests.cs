@@ -73,6 +73,26 @@ namespace DeviceBattery.Tests
         }
 
         [Fact]
+        public void AtkMouseIdentifiedLaterIsListedOnceUnderItsNewId()
+        {
+            TestSupport.NewSettingsFolder();
+            string path = TestSupport.UseMachine(Path.Combine(Path.GetTempPath(), "devicebattery-tests", Guid.NewGuid().ToString("N") + ".txt"));
+            string receiver = "hid path=\"\\\\?\\hid#vid_3554&pid_f5d5&mi_01&col02#8&2b1c3d4e&0&0001#{4d1e55b2-f16f-11cf-88cb-001111000030}\" instance=\"HID\\VID_3554&PID_F5D5&MI_01&COL02\\8&2B1C3D4E&0&0001\" vid=3554 pid=F5D5 page=FF02 usage=0002 in=17 out=17 feature=0 serial=\"ATK0001\"\n"
+                + "  when write=\"08 04\" input=\"08 04 00 00 00 02 4C 00 0F 6E 00 00 00 00 00 00 7E\"\n";
+            // The mouse does not answer the identity query at first, then does.
+            WriteMachine(path, receiver, 1);
+            using (BatteryService service = new BatteryService())
+            {
+                service.Start(false);
+                WaitFor(service, d => d.HasValue && d.Model == "ATK 鼠标");
+                WriteMachine(path, receiver + "  when write=\"08 10\" input=\"08 10 00 00 00 0A 01 16 00 00 00 00 3C 5A 7E 21 E7\"\n", 2);
+                service.RequestDiscovery();
+                Assert.True(SpinWait.SpinUntil(() => service.GetSnapshot().Devices.Exists(d => d.Id == "atk:ATK0001-1.22"), 20000));
+                Assert.Single(service.GetSnapshot().Devices);
+            }
+        }
+
+        [Fact]
         public void SavedOrderAndNameDecideTheListOrder()
         {
             TestSupport.NewSettingsFolder();
