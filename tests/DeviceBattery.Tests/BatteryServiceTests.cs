@@ -11,6 +11,10 @@ namespace DeviceBattery.Tests
     {
         private const string MouseA = "bt address=D4:3A:2C:51:7E:01 name=\"A Mouse\" transport=le connected=yes\n  service uuid=1812\n  service uuid=180F\n  char uuid=2A19 value={0:X2}\n";
         private const string MouseB = "bt address=D4:3A:2C:51:7E:02 name=\"B Mouse\" transport=le connected=yes\n  service uuid=1812\n  service uuid=180F\n  char uuid=2A19 value=50\n";
+        private const string AtkReceiver = @"hid path=""\\?\hid#vid_3554&pid_f5d5&mi_01&col02#8&2b1c3d4e&0&0001#{4d1e55b2-f16f-11cf-88cb-001111000030}"" instance=""HID\VID_3554&PID_F5D5&MI_01&COL02\8&2B1C3D4E&0&0001"" vid=3554 pid=F5D5 page=FF02 usage=0002 in=17 out=17 feature=0 serial=""ATK0001""
+  when write=""08 04"" input=""08 04 00 00 00 02 4C 00 0F 6E 00 00 00 00 00 00 7E""
+";
+        private const string AtkIdentity = "  when write=\"08 10\" input=\"08 10 00 00 00 0A 01 16 00 00 00 00 3C 5A 7E 21 E7\"\n";
 
         private static string WriteMachine(string path, string text, int version)
         {
@@ -35,8 +39,7 @@ namespace DeviceBattery.Tests
         [Fact]
         public void WarningLevelsFireAgainAfterTheBatteryRecovers()
         {
-            TestSupport.NewSettingsFolder();
-            string path = TestSupport.UseMachine(Path.Combine(Path.GetTempPath(), "devicebattery-tests", Guid.NewGuid().ToString("N") + ".txt"));
+            string path = TestSupport.UseMachine(Path.Combine(TestSupport.NewSettingsFolder(), "machine.txt"));
             List<int> warned = new List<int>();
             using (BatteryService service = new BatteryService())
             {
@@ -75,17 +78,14 @@ namespace DeviceBattery.Tests
         [Fact]
         public void AtkMouseIdentifiedLaterIsListedOnceUnderItsNewId()
         {
-            TestSupport.NewSettingsFolder();
-            string path = TestSupport.UseMachine(Path.Combine(Path.GetTempPath(), "devicebattery-tests", Guid.NewGuid().ToString("N") + ".txt"));
-            string receiver = "hid path=\"\\\\?\\hid#vid_3554&pid_f5d5&mi_01&col02#8&2b1c3d4e&0&0001#{4d1e55b2-f16f-11cf-88cb-001111000030}\" instance=\"HID\\VID_3554&PID_F5D5&MI_01&COL02\\8&2B1C3D4E&0&0001\" vid=3554 pid=F5D5 page=FF02 usage=0002 in=17 out=17 feature=0 serial=\"ATK0001\"\n"
-                + "  when write=\"08 04\" input=\"08 04 00 00 00 02 4C 00 0F 6E 00 00 00 00 00 00 7E\"\n";
+            string path = TestSupport.UseMachine(Path.Combine(TestSupport.NewSettingsFolder(), "machine.txt"));
             // The mouse does not answer the identity query at first, then does.
-            WriteMachine(path, receiver, 1);
+            WriteMachine(path, AtkReceiver, 1);
             using (BatteryService service = new BatteryService())
             {
                 service.Start(false);
                 WaitFor(service, d => d.HasValue && d.Model == "ATK 鼠标");
-                WriteMachine(path, receiver + "  when write=\"08 10\" input=\"08 10 00 00 00 0A 01 16 00 00 00 00 3C 5A 7E 21 E7\"\n", 2);
+                WriteMachine(path, AtkReceiver + AtkIdentity, 2);
                 service.RequestDiscovery();
                 Assert.True(SpinWait.SpinUntil(() => service.GetSnapshot().Devices.Exists(d => d.Id == "atk:ATK0001-1.22"), 20000));
                 Assert.Single(service.GetSnapshot().Devices);
@@ -95,8 +95,7 @@ namespace DeviceBattery.Tests
         [Fact]
         public void SavedOrderAndNameDecideTheListOrder()
         {
-            TestSupport.NewSettingsFolder();
-            string path = TestSupport.UseMachine(Path.Combine(Path.GetTempPath(), "devicebattery-tests", Guid.NewGuid().ToString("N") + ".txt"));
+            string path = TestSupport.UseMachine(Path.Combine(TestSupport.NewSettingsFolder(), "machine.txt"));
             WriteMachine(path, string.Format(MouseA, 60) + MouseB, 1);
             // The saved name would sort last; the saved order still puts the device first.
             AppSettings.SetDeviceName("bt:D43A2C517E02", "Z Mouse", -1);
