@@ -9,7 +9,7 @@ namespace DeviceBattery
     {
         internal const int PercentJumpThreshold = 10;
         internal const int PendingConfirmRetrySeconds = 120;
-        internal const int TransientFailuresBeforeHidden = 3;
+        internal const int TransientFailuresBeforeSleeping = 3;
 
         public event EventHandler Changed;
         public event EventHandler<LowBatteryEventArgs> LowBattery;
@@ -31,8 +31,8 @@ namespace DeviceBattery
         private volatile bool _panelOpen;
         private DateTime _lastDiscovery = DateTime.MinValue;
         private DateTime _lastPanelRefresh = DateTime.MinValue;
-        private List<HidBatteryDevice> _genericHidInfos = new List<HidBatteryDevice>();
-        private List<HidppDevice> _hidppInfos = new List<HidppDevice>();
+        private List<HidBatteryDevice> _genericHidDevices = new List<HidBatteryDevice>();
+        private List<HidppDevice> _hidppDevices = new List<HidppDevice>();
         private List<VendorDevice> _vendorDevices = new List<VendorDevice>();
         private volatile bool _queryConnectedNow;
         private volatile bool _queryPanelNow;
@@ -300,7 +300,7 @@ namespace DeviceBattery
             HidDeviceInfo atkInfo = null;
             AtkMouseIdentity atkIdentity = null;
             UsbHeadsetInfo headset = null;
-            BluetoothDiscoveryResult btRaw = null;
+            BluetoothDiscoveryResult bluetoothResult = null;
             List<HidBatteryDevice> genericHid = null;
             List<HidppDevice> hidppList = null;
             List<VendorDevice> vendor = null;
@@ -334,12 +334,12 @@ namespace DeviceBattery
             try { headset = UsbHeadsetDetector.Find(); }
             catch (Exception ex) { Log.Warn("2.4G 耳机检测失败：" + ex.Message); }
 
-            try { btRaw = _bluetooth.Discover(); }
+            try { bluetoothResult = _bluetooth.Discover(); }
             catch (Exception ex)
             {
                 Log.Warn("蓝牙设备检测失败：" + ex.Message);
-                btRaw = new BluetoothDiscoveryResult();
-                btRaw.Error = ex.Message;
+                bluetoothResult = new BluetoothDiscoveryResult();
+                bluetoothResult.Error = ex.Message;
             }
 
             List<DeviceState> found = new List<DeviceState>();
@@ -349,13 +349,13 @@ namespace DeviceBattery
                 for (int i = 0; i < _devices.Count; i++) oldMap[_devices[i].Id] = _devices[i];
                 // With no Bluetooth result the radio counts as unknown and off, and the error text
                 // says the state is unknown.
-                _bluetoothRadioKnown = btRaw != null && btRaw.RadioKnown;
-                _bluetoothRadioOn = btRaw != null && btRaw.RadioOn;
-                _bluetoothError = btRaw == null ? "蓝牙状态未知" : btRaw.Error;
+                _bluetoothRadioKnown = bluetoothResult != null && bluetoothResult.RadioKnown;
+                _bluetoothRadioOn = bluetoothResult != null && bluetoothResult.RadioOn;
+                _bluetoothError = bluetoothResult == null ? "蓝牙状态未知" : bluetoothResult.Error;
                 _atkInfo = atkInfo;
                 // Null results become empty lists, so QueryOne can always loop over them.
-                _genericHidInfos = genericHid == null ? new List<HidBatteryDevice>() : genericHid;
-                _hidppInfos = hidppList == null ? new List<HidppDevice>() : hidppList;
+                _genericHidDevices = genericHid == null ? new List<HidBatteryDevice>() : genericHid;
+                _hidppDevices = hidppList == null ? new List<HidppDevice>() : hidppList;
                 _vendorDevices = vendor == null ? new List<VendorDevice>() : vendor;
             }
 
@@ -363,7 +363,7 @@ namespace DeviceBattery
             // True only on the first discovery (_hasDiscovered is still false), so the
             // known-device list is flushed unconditionally after the first sweep instead of only
             // when dirty.
-            bool hadDiscoveredBefore = !_hasDiscovered;
+            bool isFirstDiscovery = !_hasDiscovered;
             bool migratedKnownAtk = false;
 
             if (atkInfo != null)
@@ -536,11 +536,11 @@ namespace DeviceBattery
             }
 
             bool bluetoothHeadsetConnected = false;
-            if (btRaw != null)
+            if (bluetoothResult != null)
             {
-                for (int i = 0; i < btRaw.Devices.Count; i++)
+                for (int i = 0; i < bluetoothResult.Devices.Count; i++)
                 {
-                    BluetoothDeviceInfo info = btRaw.Devices[i];
+                    BluetoothDeviceInfo info = bluetoothResult.Devices[i];
                     DeviceState d = new DeviceState();
                     d.Id = info.StableId;
                     d.Category = info.Category;
@@ -566,7 +566,7 @@ namespace DeviceBattery
                     // after 5 minutes.
                     if (!ds.Connected)
                     {
-                        ds.Status = btRaw.RadioKnown && !btRaw.RadioOn ? DeviceStatus.BluetoothOff : DeviceStatus.Offline;
+                        ds.Status = bluetoothResult.RadioKnown && !bluetoothResult.RadioOn ? DeviceStatus.BluetoothOff : DeviceStatus.Offline;
                         ds.StatusDetail = ds.Status == DeviceStatus.BluetoothOff ? "蓝牙已关闭" : "设备未连接";
                         ds.NextDue = DateTime.Now.AddMinutes(5);
                     }
@@ -622,7 +622,7 @@ namespace DeviceBattery
 
                     d.Connected = false;
                     d.Status = d.Transport == TransportKind.BluetoothLe || d.Transport == TransportKind.BluetoothClassic
-                        ? (btRaw != null && btRaw.RadioKnown && !btRaw.RadioOn ? DeviceStatus.BluetoothOff : DeviceStatus.Offline)
+                        ? (bluetoothResult != null && bluetoothResult.RadioKnown && !bluetoothResult.RadioOn ? DeviceStatus.BluetoothOff : DeviceStatus.Offline)
                         : DeviceStatus.Offline;
                     d.StatusDetail = d.Status == DeviceStatus.BluetoothOff ? "蓝牙已关闭" : "设备未连接";
 
@@ -640,7 +640,7 @@ namespace DeviceBattery
             }
 
             // Decide whether any connected device has monitoring state that must reset immediately.
-            bool needwakeUp = false;
+            bool queryConnectedNow = false;
             // Any readable device that newly connected, changed transport or came back from
             // offline/radio-off triggers a query right after discovery instead of waiting for its
             // schedule.
@@ -649,15 +649,15 @@ namespace DeviceBattery
                 DeviceState f = found[i];
                 DeviceState old;
                 oldMap.TryGetValue(f.Id, out old);
-                bool transportChanged = old != null && !(old.Transport == f.Transport);
+                bool transportChanged = old != null && old.Transport != f.Transport;
                 if (f.Connected && f.BatterySupported && (old == null || !old.Connected || transportChanged
                         || old.Status == DeviceStatus.Offline || old.Status == DeviceStatus.BluetoothOff))
                 {
-                    needwakeUp = true;
+                    queryConnectedNow = true;
                     break;
                 }
             }
-            if (needwakeUp) _queryConnectedNow = true;
+            if (queryConnectedNow) _queryConnectedNow = true;
 
             lock (_gate)
             {
@@ -673,16 +673,16 @@ namespace DeviceBattery
                 }
                 // Commit prioritized ordering while preserving every device in the list; it runs
                 // after the preferences, so the user's order and name count.
-                _devices.Sort(new Comparison<DeviceState>(delegate(DeviceState a, DeviceState b)
+                _devices.Sort(delegate(DeviceState a, DeviceState b)
                 {
                     int c = a.Order.CompareTo(b.Order);
                     if (c != 0) return c;
                     return string.Compare(a.DisplayName, b.DisplayName, StringComparison.CurrentCultureIgnoreCase);
-                }));
+                });
             }
             // The first sweep or a migrated ATK identity forces a full write of known devices;
             // later sweeps write only when something changed.
-            if (hadDiscoveredBefore || migratedKnownAtk) AppSettings.FlushKnownDevices();
+            if (isFirstDiscovery || migratedKnownAtk) AppSettings.FlushKnownDevices();
             else AppSettings.SaveKnownDevicesIfDirty();
 
             _lastDiscovery = DateTime.Now;
@@ -694,7 +694,7 @@ namespace DeviceBattery
                 hidppList == null ? 0 : hidppList.Count,
                 headset != null,
                 bluetoothHeadsetConnected,
-                btRaw == null ? "未知" : (btRaw.RadioOn ? "开" : "关"),
+                bluetoothResult == null ? "未知" : (bluetoothResult.RadioOn ? "开" : "关"),
                 vendor == null ? 0 : vendor.Count));
 
             RaiseChanged();
@@ -757,7 +757,7 @@ namespace DeviceBattery
                 return candidate;
             }
 
-            bool transportChanged = !(old.Transport == candidate.Transport);
+            bool transportChanged = old.Transport != candidate.Transport;
             candidate.LastReading = transportChanged ? new BatteryReading() : old.LastReading;
             candidate.LastSeen = old.LastSeen;
             candidate.LastAttempt = old.LastAttempt;
@@ -945,9 +945,9 @@ namespace DeviceBattery
                     HidppDevice hp = null;
                     lock (_gate)
                     {
-                        for (int i = 0; i < _hidppInfos.Count; i++)
+                        for (int i = 0; i < _hidppDevices.Count; i++)
                         {
-                            HidppDevice x = _hidppInfos[i];
+                            HidppDevice x = _hidppDevices[i];
                             if (x != null && string.Equals("hidpp:" + x.StableId, device.Id, StringComparison.Ordinal))
                             { hp = x; break; }
                         }
@@ -966,9 +966,9 @@ namespace DeviceBattery
                     HidBatteryDevice hb = null;
                     lock (_gate)
                     {
-                        for (int i = 0; i < _genericHidInfos.Count; i++)
+                        for (int i = 0; i < _genericHidDevices.Count; i++)
                         {
-                            HidBatteryDevice x = _genericHidInfos[i];
+                            HidBatteryDevice x = _genericHidDevices[i];
                             if (x != null && x.Info != null && string.Equals("hid:" + x.Info.ShortId, device.Id, StringComparison.Ordinal))
                             { hb = x; break; }
                         }
@@ -1012,17 +1012,17 @@ namespace DeviceBattery
                     bool hadValue = device.HasValue;
                     bool wasPending = device.PendingPercent >= 0;
 
-                    int nextPending; int nextPendingCount;
+                    int nextPendingPercent; int nextPendingCount;
                     PercentUpdateDecision decision = EvaluatePercentUpdate(
                         hadValue, oldPercent, device.PendingPercent, device.ConfirmCount,
-                        reading.Percent.Value, out nextPending, out nextPendingCount);
+                        reading.Percent.Value, out nextPendingPercent, out nextPendingCount);
 
                     bool awaiting = decision == PercentUpdateDecision.AwaitConfirmation;
                     shouldUpdate = !awaiting;
 
                     if (awaiting)
                     {
-                        device.PendingPercent = nextPending;
+                        device.PendingPercent = nextPendingPercent;
                         device.ConfirmCount = nextPendingCount;
                     }
                     else
@@ -1052,11 +1052,11 @@ namespace DeviceBattery
                     device.Status = reading.Charging.HasValue && reading.Charging.Value ? DeviceStatus.Charging : DeviceStatus.Online;
                     if (!awaiting) device.StatusDetail = null;
                     device.FailCount = 0;
-                    int nextMinutes = ComputeInterval(device, AppSettings.RefreshMinutes);
+                    int intervalSeconds = ComputeInterval(device, AppSettings.RefreshMinutes);
                     // While a jump awaits confirmation the retry is capped at
                     // PendingConfirmRetrySeconds (120 s) so the confirming read comes soon, not a
                     // full refresh period later.
-                    device.CurrentIntervalSeconds = awaiting ? Math.Min(nextMinutes, PendingConfirmRetrySeconds) : nextMinutes;
+                    device.CurrentIntervalSeconds = awaiting ? Math.Min(intervalSeconds, PendingConfirmRetrySeconds) : intervalSeconds;
                     device.NextDue = now.AddSeconds(device.CurrentIntervalSeconds);
                     if (!awaiting && wasPending) Log.Info("电量大跳变已确认：" + device.DisplayName + " " + device.PercentOrZero + "%");
                 }
@@ -1086,8 +1086,8 @@ namespace DeviceBattery
                     {
                         // A device that already showed a value stays Online/Charging through its
                         // first two failures; from the third failure
-                        // (TransientFailuresBeforeHidden) it shows as Sleeping.
-                        bool canKeepConnected = device.FailCount < TransientFailuresBeforeHidden        // 3 回目から休眠表示
+                        // (TransientFailuresBeforeSleeping) it shows as Sleeping.
+                        bool canKeepConnected = device.FailCount < TransientFailuresBeforeSleeping
                             && device.Connected && device.HasValue
                             && (device.Status == DeviceStatus.Online || device.Status == DeviceStatus.Charging);
                         if (!canKeepConnected) device.Status = DeviceStatus.Sleeping;

@@ -445,14 +445,14 @@ namespace DeviceBattery
             // Division is done in double, so samples of 50, 51 and 53 give 154 / 3 = 51.33, which
             // rounds to 51 instead of being truncated.
             int average = (int)Math.Round(total / (double)samples.Count);
-            string charged = lastCharge == DateTime.MinValue
+            string lastChargeText = lastCharge == DateTime.MinValue
                 ? "范围内未见充电"
                 : "最近充电 " + BatteryHistory.FormatTime(lastCharge);
             _summary.Text = String.Format(CultureInfo.CurrentCulture,
                 "最低 {0}% · 最高 {1}% · 平均 {2}% · {3} 个采样{4}",
                 minimum, maximum, average, samples.Count,
                 jumps > 0 ? " · " + jumps + " 处读数跳变" : "");
-            _note.Text = charged + " · " + BatteryHistory.FilePath;
+            _note.Text = lastChargeText + " · " + BatteryHistory.FilePath;
         }
 
         private static List<BatteryHistorySample> FilteredSamples(BatteryHistorySeries series, DateTime from, DateTime to)
