@@ -447,13 +447,13 @@ namespace DeviceBattery
             // leaves an empty id part.
             if (dash <= 0 || dash >= rest.Length - 1) return false;
             string serialPart = rest.Substring(0, dash);
-            string ids = rest.Substring(dash + 1);
-            int dot = ids.IndexOf('.');
+            string cidMid = rest.Substring(dash + 1);
+            int dot = cidMid.IndexOf('.');
             // Both CID and MID must be non-empty. "1." and ".2" fail here before the integer
             // parse.
-            if (dot <= 0 || dot >= ids.Length - 1) return false;
-            if (!int.TryParse(ids.Substring(0, dot), NumberStyles.Integer, CultureInfo.InvariantCulture, out cid)
-                || !int.TryParse(ids.Substring(dot + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out mid))
+            if (dot <= 0 || dot >= cidMid.Length - 1) return false;
+            if (!int.TryParse(cidMid.Substring(0, dot), NumberStyles.Integer, CultureInfo.InvariantCulture, out cid)
+                || !int.TryParse(cidMid.Substring(dot + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out mid))
                 return false;
             serial = serialPart;
             return true;
@@ -651,16 +651,16 @@ namespace DeviceBattery
                 string transport = device.TransportText;
                 // LastSeen has minute resolution. A device seen continuously marks the record
                 // dirty at most about once per minute, and writes are further throttled below.
-                string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
+                string lastSeen = DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
                 if (!string.Equals(record.Name, name, StringComparison.Ordinal) ||
                     !string.Equals(record.Category, category, StringComparison.Ordinal) ||
                     !string.Equals(record.Transport, transport, StringComparison.Ordinal) ||
-                    !string.Equals(record.LastSeen, now, StringComparison.Ordinal))
+                    !string.Equals(record.LastSeen, lastSeen, StringComparison.Ordinal))
                 {
                     record.Name = name;
                     record.Category = category;
                     record.Transport = transport;
-                    record.LastSeen = now;
+                    record.LastSeen = lastSeen;
                     _knownDevicesDirty = true;
                 }
             }

@@ -49,7 +49,7 @@ namespace DeviceBattery {
         /// <summary>
         /// Custom icon colour as a signed 32-bit ARGB value, used when AutoColor is off.
         /// </summary>
-        public int CustomColorArgb = -14498466;
+        public int CustomColorArgb = unchecked((int)0xFF22C55E);
         /// <summary>
         /// The dictionaries below are keyed by device id.
         /// </summary>

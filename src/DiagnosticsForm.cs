@@ -290,7 +290,7 @@ namespace DeviceBattery
         private string BuildText()
         {
             StringBuilder sb = new StringBuilder();
-            sb.AppendLine("设备电量 v1.0");
+            sb.AppendLine(AppInfo.DisplayName);
             sb.AppendLine("时间：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
             sb.AppendLine("系统：" + OsInfo.DisplayName + "  " + (Environment.Is64BitOperatingSystem ? "x64" : "x86"));
             sb.AppendLine("运行时：.NET Framework " + Environment.Version);

@@ -147,7 +147,7 @@ namespace DeviceBattery
                 BatterySnapshot snapshot = service.GetSnapshot();
                 while (DateTime.Now < stopAt)
                 {
-                    System.Threading.Thread.Sleep(250);
+                    Thread.Sleep(250);
                     snapshot = service.GetSnapshot();
                     // As soon as anything is discovered, stop the outer wait and give each device
                     // its own window to be queried at least once.
@@ -158,7 +158,7 @@ namespace DeviceBattery
                         DateTime additionalStopAt = DateTime.Now.AddSeconds(15);
                         while (DateTime.Now < additionalStopAt)
                         {
-                            System.Threading.Thread.Sleep(250);
+                            Thread.Sleep(250);
                             snapshot = service.GetSnapshot();
                             bool allQueried = true;
                             for (int index = 0; index < snapshot.Devices.Count; index++)
@@ -174,14 +174,14 @@ namespace DeviceBattery
                             // percentage, force one more full refresh and wait 1.8 s.
                             if (allQueried)
                             {
-                                System.Threading.Thread.Sleep(1200);
+                                Thread.Sleep(1200);
                                 snapshot = service.GetSnapshot();
                                 if (HasAnyPercent(snapshot))
                                 {
                                     break;
                                 }
                                 service.RequestRefreshAll();
-                                System.Threading.Thread.Sleep(1800);
+                                Thread.Sleep(1800);
                                 snapshot = service.GetSnapshot();
                                 break;
                             }
@@ -280,7 +280,7 @@ namespace DeviceBattery
         private static void ShowHelp()
         {
             MessageBox.Show(
-                "设备电量 v1.0" + "\n\n" +
+                AppInfo.DisplayName + "\n\n" +
                 "用法：" + "\n" +
                 "  设备电量.exe                 启动托盘程序" + "\n" +
                 "  设备电量.exe --panel         启动并显示面板" + "\n" +

@@ -212,12 +212,12 @@ namespace DeviceBattery
                     string parent = Path.GetDirectoryName(path);
                     if (!string.IsNullOrEmpty(parent)) Directory.CreateDirectory(parent);
                     DateTime now = DateTime.Now;
-                    string safe = Redact(message);
+                    string redacted = Redact(message);
                     // The \x01 separator keeps level and message apart in the key, so a different
                     // level with the same text never counts as a duplicate. The key uses the
                     // redacted text, so messages that differ only in a MAC address count as
                     // duplicates.
-                    string key = level + "\x01" + safe;
+                    string key = level + "\x01" + redacted;
                     if (string.Equals(_lastKey, key, StringComparison.Ordinal))
                     {
                         _duplicateCount++;
@@ -241,7 +241,7 @@ namespace DeviceBattery
                     }
                     _lastKey = key;
                     _lastKeyTime = now;
-                    Append(path, now, level, safe);
+                    Append(path, now, level, redacted);
                 }
             }
             catch (Exception) { }
@@ -263,15 +263,15 @@ namespace DeviceBattery
             {
                 // Rotation keeps tray.log plus .1, .2 and .3. It deletes the oldest first and
                 // moves from the oldest name down, so no move targets an existing file.
-                string four = path + ".3";
-                string three = path + ".2";
-                string two = path + ".1";
-                if (File.Exists(four)) File.Delete(four);
-                if (File.Exists(three)) File.Move(three, four);
-                if (File.Exists(two)) File.Move(two, three);
+                string backup3 = path + ".3";
+                string backup2 = path + ".2";
+                string backup1 = path + ".1";
+                if (File.Exists(backup3)) File.Delete(backup3);
+                if (File.Exists(backup2)) File.Move(backup2, backup3);
+                if (File.Exists(backup1)) File.Move(backup1, backup2);
                 // If any step fails, the exception is swallowed and the caller keeps appending to
                 // the current file.
-                File.Move(path, two);
+                File.Move(path, backup1);
             }
             catch (Exception) { }
         }
@@ -601,16 +601,16 @@ namespace DeviceBattery
                     {
                         if (key != null)
                         {
-                            object productOb = key.GetValue("ProductName");
-                            object displayVersionOb = key.GetValue("DisplayVersion");
-                            object buildOb = key.GetValue("CurrentBuildNumber");
-                            object ubrOb = key.GetValue("UBR");
-                            string product = NormalizeProductName(productOb == null ? null : productOb.ToString(), buildOb == null ? 0 : ParseInt(buildOb.ToString()));
-                            string displayVersion = displayVersionOb == null ? "" : displayVersionOb.ToString();
-                            string build = buildOb == null ? "" : buildOb.ToString();
+                            object productValue = key.GetValue("ProductName");
+                            object displayVersionValue = key.GetValue("DisplayVersion");
+                            object buildValue = key.GetValue("CurrentBuildNumber");
+                            object ubrValue = key.GetValue("UBR");
+                            string product = NormalizeProductName(productValue == null ? null : productValue.ToString(), buildValue == null ? 0 : ParseInt(buildValue.ToString()));
+                            string displayVersion = displayVersionValue == null ? "" : displayVersionValue.ToString();
+                            string build = buildValue == null ? "" : buildValue.ToString();
                             // UBR is appended as a revision. Example: build 22631 with UBR 3007
                             // becomes "22631.3007".
-                            if (ubrOb != null && build.Length > 0) build = build + "." + ubrOb;
+                            if (ubrValue != null && build.Length > 0) build = build + "." + ubrValue;
                             if (product.Length > 0)
                             {
                                 string label = product;
@@ -696,12 +696,12 @@ namespace DeviceBattery
                 string firstLine = raw;
                 int newline = raw.IndexOf('\n');
                 if (newline >= 0) firstLine = raw.Substring(0, newline);
-                DateTime ts = DateTime.MinValue;
+                DateTime startedAt = DateTime.MinValue;
                 // The first line holds the round-trip timestamp written by MarkRunning. If it does
                 // not parse, the time stays MinValue and a generic message is used, but the
                 // function still returns true.
-                DateTime.TryParse(firstLine.Trim(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out ts);
-                detail = ts == DateTime.MinValue ? "上次运行没有正常结束（标记文件存在）" : "上次启动时间：" + ts.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                DateTime.TryParse(firstLine.Trim(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out startedAt);
+                detail = startedAt == DateTime.MinValue ? "上次运行没有正常结束（标记文件存在）" : "上次启动时间：" + startedAt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                 return true;
             }
             catch (Exception) { return false; }
@@ -749,31 +749,31 @@ namespace DeviceBattery
         /// </summary>
         public static DeviceState Choose(BatterySnapshot snapshot, string selectedId, string fixedMode)
         {
-            List<DeviceState> connected = DeviceVisibility.ConnectedDevices(snapshot);
+            List<DeviceState> visible = DeviceVisibility.ConnectedDevices(snapshot);
             if (!string.IsNullOrEmpty(selectedId))
             {
-                for (int i = 0; i < connected.Count; i++)
+                for (int i = 0; i < visible.Count; i++)
                 {
-                    if (string.Equals(connected[i].Id, selectedId, StringComparison.Ordinal)) return connected[i];
+                    if (string.Equals(visible[i].Id, selectedId, StringComparison.Ordinal)) return visible[i];
                 }
             }
             DeviceState lowest = null;
-            DeviceState fixedMouse = null;
-            for (int i = 0; i < connected.Count; i++)
+            DeviceState fixedMatch = null;
+            for (int i = 0; i < visible.Count; i++)
             {
-                DeviceState d = connected[i];
+                DeviceState d = visible[i];
                 // A later device of the matching category overwrites an earlier one, so the last
                 // match in list order wins for every category.
-                if (fixedMode == "mouse" && d.Category == DeviceCategory.Mouse) fixedMouse = d;
-                if (fixedMode == "keyboard" && d.Category == DeviceCategory.Keyboard) fixedMouse = d;
-                if (fixedMode == "headset" && d.Category == DeviceCategory.Headset) fixedMouse = d;
+                if (fixedMode == "mouse" && d.Category == DeviceCategory.Mouse) fixedMatch = d;
+                if (fixedMode == "keyboard" && d.Category == DeviceCategory.Keyboard) fixedMatch = d;
+                if (fixedMode == "headset" && d.Category == DeviceCategory.Headset) fixedMatch = d;
                 // A strict less-than keeps the earlier device when percents tie. Devices with no
                 // reading are skipped.
                 if (d.HasValue && (lowest == null || d.PercentOrZero < lowest.PercentOrZero)) lowest = d;
             }
-            if (fixedMouse != null) return fixedMouse;
+            if (fixedMatch != null) return fixedMatch;
             if (lowest != null) return lowest;
-            return connected.Count > 0 ? connected[0] : null;
+            return visible.Count > 0 ? visible[0] : null;
         }
     }
 }
