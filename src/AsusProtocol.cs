@@ -93,7 +93,7 @@ namespace DeviceBattery {
                 if (!connection.Open(info.Path)) {
                     return Failure("无法打开设备（可能被 Armoury Crate 占用）");
                 }
-                bool stepScale = StepModels.ContainsKey(info.ProductId);
+                bool isStepModel = StepModels.ContainsKey(info.ProductId);
 
                 // 先把缓冲里残留的输入报告读掉。
                 byte[] stale = new byte[PacketLength];
@@ -106,7 +106,7 @@ namespace DeviceBattery {
                     }
                 }
 
-                byte[] request = new byte[Math.Max(PacketLength, (int)info.OutputReportLength)];
+                byte[] request = new byte[Math.Max(PacketLength, info.OutputReportLength)];
                 request[0] = 0x00;
                 // Byte 0 is the report ID; the rest of the request after 12 07 stays zero.
                 request[1] = 0x12;
@@ -116,7 +116,7 @@ namespace DeviceBattery {
                         return Failure("写入鼠标失败");
                     }
                     for (int pass = 0; pass < ReadAttempts; pass++) {
-                        byte[] reply = new byte[Math.Max(PacketLength, (int)info.InputReportLength)];
+                        byte[] reply = new byte[Math.Max(PacketLength, info.InputReportLength)];
                         int read;
                         // A timeout ends this round of reads and the request is written again, up
                         // to three writes in all.
@@ -146,7 +146,7 @@ namespace DeviceBattery {
                         if (raw == 0 && !charging) {
                             return Failure("鼠标处于待机，未给出电量");
                         }
-                        if (stepScale) {
+                        if (isStepModel) {
                             if (raw > 4) {
                                 return Failure("电量档位超出范围");
                             }
@@ -202,7 +202,7 @@ namespace DeviceBattery {
             return true;
         }
 
-        internal static bool TryParse(byte[] reply, bool stepScale, out int level, out bool charging) {
+        internal static bool TryParse(byte[] reply, bool isStepModel, out int level, out bool charging) {
             level = 0;
             charging = false;
             int offset = EchoOffset(reply);
@@ -216,7 +216,7 @@ namespace DeviceBattery {
             if (raw == 0 && !isCharging) {
                 return false;
             }
-            if (stepScale) {
+            if (isStepModel) {
                 if (raw > 4) {
                     return false;
                 }

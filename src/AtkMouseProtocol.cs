@@ -90,10 +90,10 @@ namespace DeviceBattery
         public static byte[] CreateRequest(byte command)
         {
             // A 17-byte report: report ID 0x08, the command, zero padding, then a checksum byte.
-            var report = new byte[17];
-            report[0] = 0x08;
+            var report = new byte[AtkFrameParser.FrameLength];
+            report[0] = AtkFrameParser.ReportId;
             report[1] = command;
-            int sum = 0x08;
+            int sum = AtkFrameParser.ReportId;
             for (int index = 1; index <= 15; index++)
             {
                 sum += report[index];

@@ -50,7 +50,7 @@ namespace DeviceBattery
                 return UseCachedIdentity(info, key, hasCached);
             }
 
-            byte[] request = AtkProtocol.CreateRequest(0x10);
+            byte[] request = AtkProtocol.CreateRequest(AtkProtocol.GetMouseCidMidCommand);
             if (!_connection.Write(request))
             {
                 CloseConnection();
@@ -63,7 +63,7 @@ namespace DeviceBattery
             byte[] frame = new byte[64];
             int actual;
             if (!_connection.Read(frame, 800, out actual) || actual < 8 ||
-                frame[0] != AtkFrameParser.ReportId || frame[1] != 0x10 || frame[2] != AtkFrameParser.ExpectedStatus)
+                frame[0] != AtkFrameParser.ReportId || frame[1] != AtkProtocol.GetMouseCidMidCommand || frame[2] != AtkFrameParser.ExpectedStatus)
             {
                 CloseConnection();
                 return UseCachedIdentity(info, key, hasCached);

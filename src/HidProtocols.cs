@@ -284,8 +284,8 @@ namespace DeviceBattery
                         int percent = (int)Math.Round(raw * 100.0 / 255.0);
                         // The charging query waits at most 600 ms. If it fails, the battery
                         // reading is still returned, with charging left unknown (null).
-                        int charging = Query(connection, order[i], ClassPower, CmdCharging, Math.Min(timeoutMs, 600), frameLength, out chargingRaw);
-                        bool? isCharging = charging == StatusOk ? (chargingRaw != 0) : (bool?)null;
+                        int chargingStatus = Query(connection, order[i], ClassPower, CmdCharging, Math.Min(timeoutMs, 600), frameLength, out chargingRaw);
+                        bool? isCharging = chargingStatus == StatusOk ? (chargingRaw != 0) : (bool?)null;
                         return Success(percent, isCharging, "tid=" + order[i].ToString("X2") + " raw=" + raw);
                     }
 
@@ -639,7 +639,7 @@ namespace DeviceBattery
                 request[2] = 0x01;
             }
 
-            string last = "鼠标没有应答（可能已关机或休眠）";
+            string noReplyError = "鼠标没有应答（可能已关机或休眠）";
             // The query is written up to three times. Each write gets its own wait of at least 150
             // ms.
             for (int attempt = 0; attempt < 3; attempt++)
@@ -674,7 +674,7 @@ namespace DeviceBattery
                 }
             }
 
-            return Failure(last);
+            return Failure(noReplyError);
         }
 
         private static byte[] WaitReport(HidConnection connection, HidDeviceInfo info, byte reportId, int timeoutMs)
@@ -706,12 +706,12 @@ namespace DeviceBattery
         }
 
         /// <summary>按不同型号解析耳机输入报。</summary>
-        internal static bool Parse(Kind kind, byte[] r, out int level, out bool charging, out bool online)
+        internal static bool Parse(Kind kind, byte[] reply, out int level, out bool charging, out bool online)
         {
             level = 0;
             charging = false;
             online = false;
-            if (r == null)
+            if (reply == null)
             {
                 return false;
             }
@@ -721,19 +721,19 @@ namespace DeviceBattery
                 case Kind.Nova7:
                     // Requires 0xB0 then 0x03. A state byte of 0 at index 3 is treated as an
                     // unparseable reply rather than as offline.
-                    if (r.Length < 4 || r[0] != 0xB0 || r[1] != 0x03 || r[3] == 0)
+                    if (reply.Length < 4 || reply[0] != 0xB0 || reply[1] != 0x03 || reply[3] == 0)
                     {
                         return false;
                     }
                     // Percentages above 100 are clamped to 100.
-                    level = Math.Min((int)r[2], 100);
+                    level = Math.Min((int)reply[2], 100);
                     // State values 0x01 and 0x02 both count as charging.
-                    charging = r[3] == 0x01 || r[3] == 0x02;
+                    charging = reply[3] == 0x01 || reply[3] == 0x02;
                     online = true;
                     return true;
 
                 case Kind.Nova7Discrete:
-                    if (!Parse(Kind.Nova7, r, out level, out charging, out online))
+                    if (!Parse(Kind.Nova7, reply, out level, out charging, out online))
                     {
                         return false;
                     }
@@ -745,29 +745,29 @@ namespace DeviceBattery
                 case Kind.Nova5:
                     // A second byte of 0x02 is rejected. The percentage is at index 3 and the
                     // charging flag at index 4.
-                    if (r.Length < 5 || r[0] != 0xB0 || r[1] == 0x02)
+                    if (reply.Length < 5 || reply[0] != 0xB0 || reply[1] == 0x02)
                     {
                         return false;
                     }
-                    level = Math.Min((int)r[3], 100);
-                    charging = r[4] == 0x01;
+                    level = Math.Min((int)reply[3], 100);
+                    charging = reply[4] == 0x01;
                     online = true;
                     return true;
 
                 case Kind.Arctis7Plus:
                     // A second byte of 0x01 is rejected. The level is a step at index 2, so 2
                     // becomes 50.
-                    if (r.Length < 4 || r[0] != 0xB0 || r[1] == 0x01)
+                    if (reply.Length < 4 || reply[0] != 0xB0 || reply[1] == 0x01)
                     {
                         return false;
                     }
-                    level = Math.Min((int)r[2], 4) * 25;
-                    charging = r[3] == 0x01;
+                    level = Math.Min((int)reply[2], 4) * 25;
+                    charging = reply[3] == 0x01;
                     online = true;
                     return true;
 
                 case Kind.GameBuds:
-                    if (r.Length < 7 || r[0] != 0xB0)
+                    if (reply.Length < 7 || reply[0] != 0xB0)
                     {
                         return false;
                     }
@@ -777,9 +777,9 @@ namespace DeviceBattery
                     int worst = 101;
                     for (int i = 0; i < 2; i++)
                     {
-                        if (r[3 + i] == 0x03 && r[5 + i] < worst)
+                        if (reply[3 + i] == 0x03 && reply[5 + i] < worst)
                         {
-                            worst = Math.Min((int)r[5 + i], 100);
+                            worst = Math.Min((int)reply[5 + i], 100);
                         }
                     }
                     // No bud in state 0x03 means no reading.
@@ -793,14 +793,14 @@ namespace DeviceBattery
                     return true;
 
                 case Kind.NovaPro:
-                    if (r.Length < 16)
+                    if (reply.Length < 16)
                     {
                         return false;
                     }
                     // The level is a step of 0..8 at index 6 and the status is at index 15. Only
                     // statuses 0x01, 0x02 and 0x08 are accepted.
-                    int step = r[6];
-                    int status = r[15];
+                    int step = reply[6];
+                    int status = reply[15];
                     if (step > 8 || (status != 0x01 && status != 0x02 && status != 0x08))
                     {
                         return false;
@@ -823,11 +823,11 @@ namespace DeviceBattery
         /// 形态一：0xAA 回显指令，其后为电量 0..100，再后第二字节非 0 表示正在充电。
         /// 形态二：首字节为电量 0..100，第三字节为充电标志（0 或 1）。
         /// </summary>
-        internal static bool ParseRival3(byte[] r, int length, out int level, out bool charging)
+        internal static bool ParseRival3(byte[] reply, int length, out int level, out bool charging)
         {
             level = 0;
             charging = false;
-            if (r == null || length <= 0)
+            if (reply == null || length <= 0)
             {
                 return false;
             }
@@ -835,12 +835,12 @@ namespace DeviceBattery
             // A leading 0x00 in a report longer than one byte is always taken as the report id and
             // skipped. A second-form reply from a report without an id whose level is 0 is
             // therefore read from the shifted bytes.
-            int offset = r[0] == 0x00 && length > 1 ? 1 : 0;
+            int offset = reply[0] == 0x00 && length > 1 ? 1 : 0;
 
             // 形态一：0xAA 回显了指令
-            if (length >= offset + 4 && r[offset] == 0xAA)
+            if (length >= offset + 4 && reply[offset] == 0xAA)
             {
-                int value = r[offset + 1];
+                int value = reply[offset + 1];
                 // A byte can never be below 0, so this only rejects values above 100.
                 if (value < 0 || value > 100)
                 {
@@ -849,15 +849,15 @@ namespace DeviceBattery
                 level = value;
                 // Form one needs four bytes after the offset. The charging flag is the byte two
                 // places after the level.
-                charging = r[offset + 3] != 0x00;
+                charging = reply[offset + 3] != 0x00;
                 return true;
             }
 
             // 形态二：电量在首字节
             if (length >= offset + 3)
             {
-                int pct = r[offset];
-                int stateFlag = r[offset + 2];
+                int pct = reply[offset];
+                int stateFlag = reply[offset + 2];
                 // Form two is accepted only when the level is 0..100 and the flag byte is exactly
                 // 0 or 1, which filters out unrelated reports.
                 if (pct >= 0 && pct <= 100 && (stateFlag == 0x00 || stateFlag == 0x01))
@@ -876,33 +876,33 @@ namespace DeviceBattery
         ///   应答回显指令 0xD2，其后一字节为电量：bit7 表示正在充电，低 7 位是电量码；
         ///   电量码不大于 21 时百分比为 (码 − 1) × 5，否则即码本身（最多 100）。
         /// </summary>
-        internal static bool ParseAerox3(byte[] r, int length, out int level, out bool charging)
+        internal static bool ParseAerox3(byte[] reply, int length, out int level, out bool charging)
         {
             level = 0;
             charging = false;
-            if (r == null || length <= 0)
+            if (reply == null || length <= 0)
             {
                 return false;
             }
 
             // As in the Rival 3 parser, a leading 0x00 is skipped as the report id when more bytes
             // follow.
-            int offset = r[0] == 0x00 && length > 1 ? 1 : 0;
-            if (length < offset + 2 || r[offset] != 0xD2)
+            int offset = reply[0] == 0x00 && length > 1 ? 1 : 0;
+            if (length < offset + 2 || reply[offset] != 0xD2)
             {
                 return false;
             }
 
-            int value = r[offset + 1];
-            int si = value & 0x7F;
+            int value = reply[offset + 1];
+            int code = value & 0x7F;
             // Code 0 is rejected as no reading.
-            if (si == 0)
+            if (code == 0)
             {
                 return false;
             }
             // Codes 1..21 map to (code − 1) × 5, so code 1 gives 0, code 11 gives 50 and code 21
             // gives 100. Larger codes are used as the percentage itself, capped at 100.
-            level = si > 21 ? Math.Min(si, 100) : (si - 1) * 5;
+            level = code > 21 ? Math.Min(code, 100) : (code - 1) * 5;
             // Bit 7 is the charging flag and is masked off before the level is computed.
             charging = (value & 0x80) != 0;
             return true;

@@ -60,7 +60,7 @@ namespace DeviceBattery
                 {
                     // The buffer is at least 64 bytes, so reading bytes 0 through 7 stays in
                     // bounds even when the device reports a shorter input length.
-                    var buffer = new byte[Math.Max(64, (int)info.InputReportLength)];
+                    var buffer = new byte[Math.Max(64, info.InputReportLength)];
                     int transferred;
                     bool ok = conn.Read(buffer, SliceMs, out transferred);
                     // A failed or empty read starts another slice until the deadline passes.

@@ -50,15 +50,15 @@ namespace DeviceBattery {
                 if (!connection.Open(info.Path)) {
                     return Failure("无法打开设备（可能被 M HUB 占用）");
                 }
-                int length = Math.Max(65, (int)info.FeatureReportLength);
+                int length = Math.Max(65, info.FeatureReportLength);
                 byte[] request = new byte[length];
                 request[0] = 0x00;
                 request[1] = 0x00;
                 request[2] = 0x00;
                 request[3] = 0x02;
                 request[4] = 0x02;
-                request[5] = 0x00;
-                request[6] = 0x83;
+                request[5] = A5Page;
+                request[6] = A5Command;
                 // Unlike the other feature protocols there is no fallback, so a failed write ends
                 // the read at once.
                 if (!Native.HidD_SetFeature(connection.Handle, request, request.Length)) {
@@ -98,7 +98,7 @@ namespace DeviceBattery {
             if (start < 0 || reply.Length < start + 8) {
                 return false;
             }
-            if (reply[start + 4] != 0x00 || reply[start + 5] != 0x83) {
+            if (reply[start + 4] != A5Page || reply[start + 5] != A5Command) {
                 return false;
             }
             int raw = reply[start + 7];

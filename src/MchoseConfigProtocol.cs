@@ -51,14 +51,14 @@ namespace DeviceBattery {
                 if (!connection.Open(info.Path)) {
                     return Failure("无法打开设备（可能被 M HUB 占用）");
                 }
-                byte[] commands = { ShortReport, LongReport };
+                byte[] reportIds = { ShortReport, LongReport };
                 int[] lengths = { ShortLength, LongLength };
-                for (int c = 0; c < commands.Length; c++) {
+                for (int c = 0; c < reportIds.Length; c++) {
                     int length = lengths[c];
                     // One extra byte holds the report ID, so the short request is 21 bytes and the
                     // long one 65.
                     byte[] request = new byte[length + 1];
-                    request[0] = commands[c];
+                    request[0] = reportIds[c];
                     for (int i = 1; i < request.Length; i++) {
                         // All bytes except the report ID are 0xFF, then byte 1 is set to the 0xF9
                         // command.
@@ -77,7 +77,7 @@ namespace DeviceBattery {
                         byte[] reply = new byte[length + 1];
                         // The report ID must be preset for HidD_GetFeature to know which feature
                         // report to return.
-                        reply[0] = commands[c];
+                        reply[0] = reportIds[c];
                         if (!Native.HidD_GetFeature(connection.Handle, reply, reply.Length)) {
                             continue;
                         }

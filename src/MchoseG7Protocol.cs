@@ -38,15 +38,13 @@ namespace DeviceBattery {
         }
 
         public override BatteryReading Read(HidDeviceInfo info, int timeoutMs) {
-            // try/finally gives the same disposal as a using block.
-            var connection = new HidConnection();
-            try {
+            using (var connection = new HidConnection()) {
                 if (!connection.Open(info.Path)) {
                     return Failure("无法打开设备（可能被 M HUB 占用）");
                 }
                 // At least 65 bytes, report ID 0 in byte 0, even if the device declares a shorter
                 // output report.
-                int outputLength = Math.Max(65, (int)info.OutputReportLength);
+                int outputLength = Math.Max(65, info.OutputReportLength);
                 byte[] request = new byte[outputLength];
                 request[0] = 0x00;
                 request[1] = 0x55;
@@ -86,8 +84,6 @@ namespace DeviceBattery {
                     return Success(level, charging, Hex(reply, 0, 12));
                 }
                 return Failure("接收器没有给出电量（鼠标可能已休眠）");
-            } finally {
-                connection.Dispose();
             }
         }
 
@@ -97,18 +93,18 @@ namespace DeviceBattery {
             charging = false;
             // The check uses the number of bytes actually read, so at least 10 bytes must have
             // arrived to reach byte 9.
-            if (reply == null || length <= 9) {
+            if (reply == null || length <= G7ChargingByte) {
                 return false;
             }
             if (reply[0] != 0xAA || reply[1] != 0x30) {
                 return false;
             }
-            int value = reply[8];
+            int value = reply[G7LevelByte];
             if (value < 0 || value > 100) {
                 return false;
             }
             level = value;
-            charging = reply[9] != 0x00;
+            charging = reply[G7ChargingByte] != 0x00;
             return true;
         }
     }

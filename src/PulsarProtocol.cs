@@ -27,8 +27,8 @@ namespace DeviceBattery {
             if (info == null) {
                 return false;
             }
-            Dictionary<ushort, string> vendor;
-            return Models.TryGetValue(info.VendorId, out vendor) && vendor.ContainsKey(info.ProductId);
+            Dictionary<ushort, string> products;
+            return Models.TryGetValue(info.VendorId, out products) && products.ContainsKey(info.ProductId);
         }
 
         public override int Rank(HidDeviceInfo info) {
@@ -43,9 +43,9 @@ namespace DeviceBattery {
         }
 
         public override string NameFor(HidDeviceInfo info) {
-            Dictionary<ushort, string> vendor;
+            Dictionary<ushort, string> products;
             string name;
-            if (Models.TryGetValue(info.VendorId, out vendor) && vendor.TryGetValue(info.ProductId, out name)) {
+            if (Models.TryGetValue(info.VendorId, out products) && products.TryGetValue(info.ProductId, out name)) {
                 return name;
             }
             return "无线鼠标";

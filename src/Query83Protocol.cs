@@ -85,7 +85,7 @@ namespace DeviceBattery {
                 }
                 // Never shorter than 65 bytes (report ID plus 64 data bytes), even when the device
                 // reports a smaller or zero feature length.
-                int length = Math.Max(65, (int)info.FeatureReportLength);
+                int length = Math.Max(65, info.FeatureReportLength);
 
                 byte[] setReport = new byte[length];
                 setReport[0] = 0x00;
