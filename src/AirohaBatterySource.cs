@@ -193,9 +193,9 @@ namespace DeviceBattery
             }
         }
 
-        internal static bool TryParseBatteryFrame(byte[] frame, out int index, out int level)
+        internal static bool TryParseBatteryFrame(byte[] frame, out int side, out int level)
         {
-            index = -1;
+            side = -1;
             level = -1;
             if (frame == null || frame.Length < 9) { return false; }
             if (frame[0] != 0x05) { return false; }
@@ -213,10 +213,10 @@ namespace DeviceBattery
             {
                 return false;
             }
-            index = frame[7];
+            side = frame[7];
             level = frame[8];
             // A side of 0 = left, 1 = right, 2 = case; levels above 100 are rejected.
-            return index >= 0 && index <= 2 && level >= 0 && level <= 100;
+            return side >= 0 && side <= 2 && level >= 0 && level <= 100;
         }
 
         private static byte[] Frame(int command, byte payload)
@@ -254,12 +254,12 @@ namespace DeviceBattery
             return task.Result;
         }
 
-        private static int Remaining(int deadline, int fallback)
+        private static int Remaining(int deadline, int max)
         {
-            int value = deadline - Environment.TickCount;
+            int left = deadline - Environment.TickCount;
             // Once the deadline has passed, each further step still gets 150 ms instead of zero.
             // Example: 400 ms left with a 2000 ms budget gives 400.
-            return value <= 0 ? 150 : Math.Min(value, Math.Max(150, fallback));
+            return left <= 0 ? 150 : Math.Min(left, Math.Max(150, max));
         }
 
         private static string ShortError(Exception ex)

@@ -78,27 +78,27 @@ namespace DeviceBattery
                 {
                     string selector = Windows.Devices.Bluetooth.BluetoothDevice
                         .GetDeviceSelectorFromConnectionStatus(Windows.Devices.Bluetooth.BluetoothConnectionStatus.Connected);
-                    Windows.Devices.Enumeration.DeviceInformationCollection ids = Wait(
+                    Windows.Devices.Enumeration.DeviceInformationCollection entries = Wait(
                         Windows.Devices.Enumeration.DeviceInformation.FindAllAsync(selector),
                         4500, "枚举经典蓝牙设备");
-                    foreach (Windows.Devices.Enumeration.DeviceInformation id in ids)
+                    foreach (Windows.Devices.Enumeration.DeviceInformation entry in entries)
                     {
                         try
                         {
                             Windows.Devices.Bluetooth.BluetoothDevice bt = Wait(
-                                Windows.Devices.Bluetooth.BluetoothDevice.FromIdAsync(id.Id),
+                                Windows.Devices.Bluetooth.BluetoothDevice.FromIdAsync(entry.Id),
                                 2500, "打开经典蓝牙设备");
                             if (bt == null) continue;
                             try
                             {
-                                string name = FirstNonEmpty(bt.Name, id.Name);
+                                string name = FirstNonEmpty(bt.Name, entry.Name);
                                 bool audioClass = IsAudioClass(bt);
                                 // Classic devices are kept only if their Class of Device is audio
                                 // or their name matches a headset keyword. Mice and keyboards are
                                 // found through the LE and HID scans.
                                 if (!audioClass && !LooksLikeHeadset(name)) continue;
                                 BluetoothDeviceInfo info = new BluetoothDeviceInfo();
-                                info.DeviceId = id.Id;
+                                info.DeviceId = entry.Id;
                                 info.Name = string.IsNullOrEmpty(name) ? "蓝牙耳机" : name;
                                 info.Address = bt.BluetoothAddress;
                                 info.Connected = bt.ConnectionStatus ==
@@ -129,14 +129,14 @@ namespace DeviceBattery
                 try
                 {
                     string selector = Windows.Devices.Bluetooth.BluetoothLEDevice.GetDeviceSelector();
-                    Windows.Devices.Enumeration.DeviceInformationCollection ids = Wait(
+                    Windows.Devices.Enumeration.DeviceInformationCollection entries = Wait(
                         Windows.Devices.Enumeration.DeviceInformation.FindAllAsync(selector),
                         4500, "枚举蓝牙 LE 设备");
-                    foreach (Windows.Devices.Enumeration.DeviceInformation id in ids)
+                    foreach (Windows.Devices.Enumeration.DeviceInformation entry in entries)
                     {
                         try
                         {
-                            string name = id.Name;
+                            string name = entry.Name;
                             bool likelyHeadset = LooksLikeHeadset(name);
                             // The checks run in the order headset, keyboard, mouse, so a name
                             // matching several lists gets the earliest category. Names that match
@@ -146,13 +146,13 @@ namespace DeviceBattery
                             bool likelyMouse = !likelyHeadset && !likelyKeyboard && LooksLikeMouse(name);
                             if (!likelyHeadset && !likelyKeyboard && !likelyMouse) continue;
                             Windows.Devices.Bluetooth.BluetoothLEDevice ble = Wait(
-                                Windows.Devices.Bluetooth.BluetoothLEDevice.FromIdAsync(id.Id),
+                                Windows.Devices.Bluetooth.BluetoothLEDevice.FromIdAsync(entry.Id),
                                 2500, "打开蓝牙 LE 设备");
                             if (ble == null) continue;
                             try
                             {
                                 BluetoothDeviceInfo info = new BluetoothDeviceInfo();
-                                info.DeviceId = id.Id;
+                                info.DeviceId = entry.Id;
                                 info.Name = string.IsNullOrEmpty(name) ? (likelyKeyboard ? "蓝牙键盘" : (likelyMouse ? "蓝牙鼠标" : "蓝牙耳机")) : name;
                                 info.Address = ble.BluetoothAddress;
                                 info.Connected = ble.ConnectionStatus ==
@@ -186,15 +186,15 @@ namespace DeviceBattery
                 {
                     string hidSelector = Windows.Devices.Bluetooth.GenericAttributeProfile.GattDeviceService
                         .GetDeviceSelectorFromUuid(HidServiceUuid);
-                    Windows.Devices.Enumeration.DeviceInformationCollection ids = Wait(
+                    Windows.Devices.Enumeration.DeviceInformationCollection entries = Wait(
                         Windows.Devices.Enumeration.DeviceInformation.FindAllAsync(hidSelector),
                         3500, "枚举蓝牙 HID 设备");
-                    foreach (Windows.Devices.Enumeration.DeviceInformation id in ids)
+                    foreach (Windows.Devices.Enumeration.DeviceInformation entry in entries)
                     {
                         try
                         {
                             Windows.Devices.Bluetooth.BluetoothLEDevice ble = Wait(
-                                Windows.Devices.Bluetooth.BluetoothLEDevice.FromIdAsync(id.Id),
+                                Windows.Devices.Bluetooth.BluetoothLEDevice.FromIdAsync(entry.Id),
                                 2000, "打开蓝牙 HID 设备");
                             if (ble == null) continue;
                             try
@@ -202,13 +202,13 @@ namespace DeviceBattery
                                 // Only currently connected HID devices are listed. Anything not
                                 // named like a mouse defaults to Keyboard.
                                 if (ble.ConnectionStatus != Windows.Devices.Bluetooth.BluetoothConnectionStatus.Connected) continue;
-                                string name = FirstNonEmpty(ble.Name, id.Name);
+                                string name = FirstNonEmpty(ble.Name, entry.Name);
                                 // Headset names are excluded here so that a headset exposing HID
                                 // controls is not listed again as a keyboard.
                                 if (LooksLikeHeadset(name)) continue;
                                 bool likelyMouse = LooksLikeMouse(name);
                                 BluetoothDeviceInfo info = new BluetoothDeviceInfo();
-                                info.DeviceId = id.Id;
+                                info.DeviceId = entry.Id;
                                 info.Name = string.IsNullOrEmpty(name) ? (likelyMouse ? "蓝牙鼠标" : "蓝牙键盘") : name;
                                 info.Address = ble.BluetoothAddress;
                                 info.Connected = true;
@@ -236,10 +236,10 @@ namespace DeviceBattery
                 }
                 // Devices are sorted by name so the list order does not depend on dictionary or
                 // enumeration order.
-                result.Devices.Sort(new Comparison<BluetoothDeviceInfo>(delegate(BluetoothDeviceInfo a, BluetoothDeviceInfo b)
+                result.Devices.Sort(delegate(BluetoothDeviceInfo a, BluetoothDeviceInfo b)
                 {
                     return string.Compare(a.Name, b.Name, StringComparison.CurrentCultureIgnoreCase);
-                }));
+                });
             }
             catch (Exception ex)
             {

@@ -165,11 +165,11 @@ namespace DeviceBattery
                 bool feature = t == Native.HIDP_REPORT_TYPE.HidP_Feature;
                 ushort count = feature ? caps.NumberFeatureValueCaps : caps.NumberInputValueCaps;
                 if (count == 0) continue;
-                var all = new Native.HIDP_VALUE_CAPS[count];
-                if (Native.HidP_GetValueCaps(t, all, ref count, preparsed) != Native.HIDP_STATUS_SUCCESS) continue;
+                var valueCaps = new Native.HIDP_VALUE_CAPS[count];
+                if (Native.HidP_GetValueCaps(t, valueCaps, ref count, preparsed) != Native.HIDP_STATUS_SUCCESS) continue;
                 for (int i = 0; i < count; i++)
                 {
-                    Native.HIDP_VALUE_CAPS c = all[i];
+                    Native.HIDP_VALUE_CAPS c = valueCaps[i];
                     if (c.UsagePage != BatteryPage) continue;
                     // A range cap covers every usage from UsageMin to UsageMax, so the battery
                     // usage may sit inside one.

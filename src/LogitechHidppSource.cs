@@ -44,7 +44,7 @@ namespace DeviceBattery
         private const int RequestTimeoutMs = 90;
 
         // 探测时依次尝试的设备索引：直连 + 前几个配对槽位
-        private static readonly byte[] ProbeIndices = new byte[] { 0xFF, 0x01, 0x02, 0x03 };
+        private static readonly byte[] ProbeIndices = new byte[] { DeviceIndexDirect, 0x01, 0x02, 0x03 };
 
         /// <summary>
         /// Keyed by ShortId, or Path when ShortId is null; each list holds only indices that
@@ -191,8 +191,7 @@ namespace DeviceBattery
             {
                 return 0;
             }
-            byte index = response[4];
-            return index;
+            return response[4];
         }
 
         /// <summary>读取 Feature 0x0005 的可读型号名，并剔除不可打印符号。</summary>
@@ -260,8 +259,8 @@ namespace DeviceBattery
                     // as present.
                     reading.DeviceFound = true;
 
-                    byte[] report = BuildRequest(device.DeviceIndex, device.FeatureIndex, 0x00, 0x00, new byte[0], false);
-                    byte[] response = Exchange(connection, report, budget);
+                    byte[] request = BuildRequest(device.DeviceIndex, device.FeatureIndex, 0x00, 0x00, new byte[0], false);
+                    byte[] response = Exchange(connection, request, budget);
                     if (response == null)
                     {
                         reading.Error = "罗技 HID++ 电量查询无响应";
