@@ -47,7 +47,7 @@ namespace DeviceBattery
 
         private void ApplyTabItemSize()
         {
-            int dpi = 96;
+            int dpi = UiScale.DesignDpi;
             try
             {
                 dpi = UiScale.ReadDeviceDpi(this);
@@ -56,7 +56,7 @@ namespace DeviceBattery
             {
                 // fall through at 96 DPI
             }
-            double scale = dpi / 96.0;
+            double scale = dpi / (double)UiScale.DesignDpi;
             // Scale never drops below 1, so tabs keep the 96 DPI size on lower-DPI displays; 144
             // DPI gives 1.5 and a 114x51 slot.
             if (scale < 1.0)
@@ -121,10 +121,10 @@ namespace DeviceBattery
             for (int index = 0; index < TabPages.Count; index++)
             {
                 bool selected = index == SelectedIndex;
-                Rectangle raw = GetTabRect(index);
+                Rectangle slot = GetTabRect(index);
                 // Tab header: rounded pill inside the ItemSize slot, with a bottom selection bar
                 // under the selected tab.
-                var tabRect = new Rectangle(raw.Left + 4, raw.Top + 3, raw.Width - 8, raw.Height - 6);
+                var tabRect = new Rectangle(slot.Left + 4, slot.Top + 3, slot.Width - 8, slot.Height - 6);
 
                 if (selected)
                 {

@@ -170,10 +170,10 @@ namespace DeviceBattery
         {
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             Padding pad = body.Padding;
-            Surface.SectionHeader(g, this, new Rectangle(pad.Left, UiScale.Px(this, 10), System.Math.Max(0, body.ClientSize.Width - pad.Horizontal), UiScale.Px(this, 38)), "诊断信息", "复制给开发者时，这段文本包含版本、设备状态、设置和最近日志。");
+            Surface.SectionHeader(g, this, new Rectangle(pad.Left, UiScale.Px(this, 10), Math.Max(0, body.ClientSize.Width - pad.Horizontal), UiScale.Px(this, 38)), "诊断信息", "复制给开发者时，这段文本包含版本、设备状态、设置和最近日志。");
             // The card is drawn over the padded inner area, the same rectangle the docked text box
             // fills.
-            Rectangle textRect = new Rectangle(pad.Left, pad.Top, System.Math.Max(0, body.ClientSize.Width - pad.Horizontal), System.Math.Max(0, body.ClientSize.Height - pad.Top - pad.Bottom));
+            Rectangle textRect = new Rectangle(pad.Left, pad.Top, Math.Max(0, body.ClientSize.Width - pad.Horizontal), Math.Max(0, body.ClientSize.Height - pad.Top - pad.Bottom));
             Surface.Card(g, this, textRect);
         }
 
@@ -197,10 +197,10 @@ namespace DeviceBattery
             }
             int minLeft = secondaryRight + UiScale.Px(this, 8);
             if (x < minLeft)
-                x = System.Math.Max(minLeft, _bottomBar.ClientSize.Width - _closeButton.Width - UiScale.Px(this, 2));
+                x = Math.Max(minLeft, _bottomBar.ClientSize.Width - _closeButton.Width - UiScale.Px(this, 2));
             // Centers the button vertically. Example: bar 46, button 28 gives y = 9; a bar shorter
             // than the button gives 0.
-            int y = System.Math.Max(0, (_bottomBar.ClientSize.Height - _closeButton.Height) / 2);
+            int y = Math.Max(0, (_bottomBar.ClientSize.Height - _closeButton.Height) / 2);
             // Only moves the button when the spot differs, because this runs on every bar Resize.
             if (_closeButton.Left != x || _closeButton.Top != y)
                 _closeButton.Location = new Point(x, y);

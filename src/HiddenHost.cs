@@ -34,12 +34,12 @@ namespace DeviceBattery
                 // 插拔 + 设备树刷新
                 if (wp == DBT_DEVNODES_CHANGED || wp == DBT_DEVICEARRIVAL || wp == DBT_DEVICEREMOVECOMPLETE)
                 {
-                    EventHandler h = DeviceChanged;
-                    if (h != null)
+                    EventHandler handler = DeviceChanged;
+                    if (handler != null)
                     {
                         // Handler exceptions are logged rather than thrown so message processing
                         // continues.
-                        try { h(this, EventArgs.Empty); }
+                        try { handler(this, EventArgs.Empty); }
                         catch (Exception ex) { Log.Error("设备变化事件异常：" + ex.Message); }
                     }
                 }

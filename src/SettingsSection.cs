@@ -39,13 +39,13 @@ namespace DeviceBattery
             {
                 // A checkbox or radio button alone in its row is shifted past the label column and
                 // one gap, so it lines up with controls that sit beside labels.
-                Control[] row=_rows[r]; bool labelRow=labelColumn>0&&row.Length==1&&(row[0] is CheckBox||row[0] is RadioButton);int x=labelRow?pad+labelColumn+gapX:pad;int rowH=0;
+                Control[] row=_rows[r]; bool indented=labelColumn>0&&row.Length==1&&(row[0] is CheckBox||row[0] is RadioButton);int x=indented?pad+labelColumn+gapX:pad;int rowH=0;
                 var heights=new int[row.Length];var widths=new int[row.Length];int fixedW=0,flexCount=0,minButtonW=UiScale.Scale(48,factor);
                 // Buttons keep their own width, at least the minimum button width. Labels take no
                 // flexible share; without a label column a label beside others keeps its own width.
                 // Every other control splits what remains equally.
                 foreach(Control control in row)if(control!=null&&!(control is Label)){if(control is SurfaceButton)fixedW+=Math.Max(minButtonW,control.Width);else flexCount++;}else if(control!=null&&labelColumn<=0&&row.Length>1)fixedW+=control.PreferredSize.Width;
-                int gaps=Math.Max(0,row.Length-1)*gapX;if(labelRow)gaps+=gapX;
+                int gaps=Math.Max(0,row.Length-1)*gapX;if(indented)gaps+=gapX;
                 // Flexible controls never drop below the minimum button width, so a crowded row
                 // can run past contentW. Example at factor 1: contentW 400, labelColumn 120, label
                 // plus text box gives gaps 12, available 268, and the text box gets 268.

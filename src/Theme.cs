@@ -226,8 +226,8 @@ namespace DeviceBattery
         public static Color ContrastText(Color background)
         {
             double lum = RelativeLuminance(background);
-            double onWhite = (1.05) / (lum + 0.05);
-            double onDark = (lum + 0.05) / (0.05);
+            double onWhite = 1.05 / (lum + 0.05);
+            double onDark = (lum + 0.05) / 0.05;
             return onDark >= onWhite ? Color.FromArgb(24, 26, 31) : Color.White;
         }
 

@@ -367,12 +367,12 @@ namespace DeviceBattery
             menu.ShowImageMargin = false;
             for (int i = 0; i < hidden.Count; i++)
             {
-                DeviceState h = hidden[i];
-                string reason = string.IsNullOrEmpty(h.UnsupportedReason) ? h.StatusText : h.UnsupportedReason;
-                string label = h.DisplayName + " · " + reason;
+                DeviceState device = hidden[i];
+                string reason = string.IsNullOrEmpty(device.UnsupportedReason) ? device.StatusText : device.UnsupportedReason;
+                string label = device.DisplayName + " · " + reason;
                 // Long labels are cut to 59 characters plus an ellipsis, 60 in total.
                 if (label.Length > 60) label = label.Substring(0, 59) + "…";
-                string id = h.Id;
+                string id = device.Id;
                 ToolStripMenuItem item = new ToolStripMenuItem(label);
                 item.Click += delegate { SetDeviceForceVisible(id, true); };
                 menu.Items.Add(item);
@@ -568,27 +568,27 @@ namespace DeviceBattery
         void RebuildTraySourceMenu()
         {
             _traySourceItem.DropDownItems.Clear();
-            string cur = AppSettings.Current.TrayDeviceId;
+            string pinnedId = AppSettings.Current.TrayDeviceId;
 
             ToolStripMenuItem auto = new ToolStripMenuItem("自动（最低电量）");
             // The category entries are checked only when no specific device is pinned. Choosing a
             // device stores "auto" as the category, so its mark alone is checked.
-            auto.Checked = string.IsNullOrEmpty(cur) && AppSettings.Current.IconDevice == "auto";
+            auto.Checked = string.IsNullOrEmpty(pinnedId) && AppSettings.Current.IconDevice == "auto";
             auto.Click += delegate { SetTraySource("", "auto"); };
             _traySourceItem.DropDownItems.Add(auto);
 
             ToolStripMenuItem mouse = new ToolStripMenuItem("固定鼠标");
-            mouse.Checked = string.IsNullOrEmpty(cur) && AppSettings.Current.IconDevice == "mouse";
+            mouse.Checked = string.IsNullOrEmpty(pinnedId) && AppSettings.Current.IconDevice == "mouse";
             mouse.Click += delegate { SetTraySource("", "mouse"); };
             _traySourceItem.DropDownItems.Add(mouse);
 
             ToolStripMenuItem keyboard = new ToolStripMenuItem("固定键盘");
-            keyboard.Checked = string.IsNullOrEmpty(cur) && AppSettings.Current.IconDevice == "keyboard";
+            keyboard.Checked = string.IsNullOrEmpty(pinnedId) && AppSettings.Current.IconDevice == "keyboard";
             keyboard.Click += delegate { SetTraySource("", "keyboard"); };
             _traySourceItem.DropDownItems.Add(keyboard);
 
             ToolStripMenuItem headset = new ToolStripMenuItem("固定耳机");
-            headset.Checked = string.IsNullOrEmpty(cur) && AppSettings.Current.IconDevice == "headset";
+            headset.Checked = string.IsNullOrEmpty(pinnedId) && AppSettings.Current.IconDevice == "headset";
             headset.Click += delegate { SetTraySource("", "headset"); };
             _traySourceItem.DropDownItems.Add(headset);
 
@@ -600,7 +600,7 @@ namespace DeviceBattery
                 {
                     DeviceState d = visible[i];
                     ToolStripMenuItem item = new ToolStripMenuItem(d.DisplayName + (d.HasValue ? "  " + d.PercentOrZero + "%" : ""));
-                    item.Checked = string.Equals(cur, d.Id, StringComparison.Ordinal);
+                    item.Checked = string.Equals(pinnedId, d.Id, StringComparison.Ordinal);
                     // The id is copied into a local so each click handler captures its own device.
                     string id = d.Id;
                     item.Click += delegate { SetTraySource(id, "auto"); };
@@ -673,13 +673,13 @@ namespace DeviceBattery
             // later.
             if (AppSettings.IsInDoNotDisturb()) return;
             if (AppSettings.Current.SuppressFullscreen && Native.IsFullscreenAppActive()) return;
-            NotifyIcon host = GetBalloonIcon();
-            if (host == null) return;
+            NotifyIcon balloonIcon = GetBalloonIcon();
+            if (balloonIcon == null) return;
             string message = string.Format("{0} 剩余 {1}%。{2}", e.Device.DisplayName, e.Percent,
                 e.Level <= 10 ? "很快就没电了，建议立刻充电。" : "记得找时间充电。");
             try
             {
-                host.ShowBalloonTip(8000, "设备电量低", message,
+                balloonIcon.ShowBalloonTip(8000, "设备电量低", message,
                     e.Level <= 10 ? ToolTipIcon.Warning : ToolTipIcon.Info);
             }
             catch (Exception ex)
@@ -856,8 +856,8 @@ namespace DeviceBattery
         {
             try
             {
-                NotifyIcon host = GetBalloonIcon();
-                if (host != null) host.ShowBalloonTip(8000, title, text, icon);
+                NotifyIcon balloonIcon = GetBalloonIcon();
+                if (balloonIcon != null) balloonIcon.ShowBalloonTip(8000, title, text, icon);
             }
             catch (Exception) {}
         }
@@ -942,7 +942,7 @@ namespace DeviceBattery
                 string[] args = Environment.GetCommandLineArgs();
                 for (int i = 1; i < args.Length; i++)
                 {
-                    if (string.Equals(args[i], "--autostart-launch", StringComparison.OrdinalIgnoreCase)) return true;
+                    if (string.Equals(args[i], AutoStart.LaunchArgument, StringComparison.OrdinalIgnoreCase)) return true;
                 }
             }
             catch (Exception) {}

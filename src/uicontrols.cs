@@ -162,10 +162,10 @@ namespace DeviceBattery
         {
             var g=e.Graphics;
             g.SmoothingMode=SmoothingMode.AntiAlias;
-            Color parent=Parent==null?Theme.Card:Parent.BackColor;
+            Color parentColor=Parent==null?Theme.Card:Parent.BackColor;
             // BackColor is transparent and the control paints everything itself, so the parent's
             // colour is filled first. That colour shows in the corners outside the rounded shape.
-            using(var parentBrush=new SolidBrush(parent))g.FillRectangle(parentBrush,ClientRectangle);
+            using(var parentBrush=new SolidBrush(parentColor))g.FillRectangle(parentBrush,ClientRectangle);
             // The rectangle is one pixel smaller so the right and bottom border strokes stay
             // inside the client area.
             var rect=new Rectangle(0,0,Width-1,Height-1);
@@ -186,9 +186,9 @@ namespace DeviceBattery
             {
                 Color baseFill=Theme.IsDark?Theme.Button:Color.White;
                 Color hoverFill=Theme.IsDark?Theme.ButtonHover:Color.FromArgb(243,246,251);
-                Color depress=Theme.IsDark?Darken(Theme.Button,0.10f):Color.FromArgb(228,233,241);
-                top=_pressed?depress:(_hover?hoverFill:(Theme.IsDark?Lighten(baseFill,0.20f):baseFill));
-                bottom=_pressed?depress:(_hover?hoverFill:(Theme.IsDark?Lighten(baseFill,0.04f):baseFill));
+                Color pressedFill=Theme.IsDark?Darken(Theme.Button,0.10f):Color.FromArgb(228,233,241);
+                top=_pressed?pressedFill:(_hover?hoverFill:(Theme.IsDark?Lighten(baseFill,0.20f):baseFill));
+                bottom=_pressed?pressedFill:(_hover?hoverFill:(Theme.IsDark?Lighten(baseFill,0.04f):baseFill));
                 border=Theme.IsDark?Lighten(Theme.Border,0.22f):Color.FromArgb(178,189,205);
                 if(_hover)border=Theme.IsDark?Lighten(Theme.Border,0.30f):Color.FromArgb(140,154,176);
                 text=Theme.Text;

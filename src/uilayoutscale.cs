@@ -54,7 +54,7 @@ namespace DeviceBattery
         /// </summary>
         public static float FitFactor(Control control,Size designClient)
         {
-            float raw=RawFactor(control);
+            float factor=RawFactor(control);
             Rectangle area;
             Screen screen=null;
             try
@@ -62,19 +62,19 @@ namespace DeviceBattery
                 screen=control==null?Screen.PrimaryScreen:Screen.FromControl(control);
                 area=screen==null?Screen.PrimaryScreen.WorkingArea:screen.WorkingArea;
             }
-            catch(Exception) {return raw;}
-            if(area.Width<=0||area.Height<=0)return raw;
+            catch(Exception) {return factor;}
+            if(area.Width<=0||area.Height<=0)return factor;
             // Leaves a 32 px and 64 px margin, with floors of 320x240. Example: design 900x700 at
             // factor 2 on a 1600x900 work area shrinks to 1568/900 = 1.742, then to 836/700 =
             // 1.194.
             int usableW=Math.Max(320,area.Width-32);
             int usableH=Math.Max(240,area.Height-64);
-            if(designClient.Width>0&&designClient.Width*raw>usableW)raw=usableW/(float)designClient.Width;
-            if(designClient.Height>0&&designClient.Height*raw>usableH)raw=Math.Min(raw,usableH/(float)designClient.Height);
+            if(designClient.Width>0&&designClient.Width*factor>usableW)factor=usableW/(float)designClient.Width;
+            if(designClient.Height>0&&designClient.Height*factor>usableH)factor=Math.Min(factor,usableH/(float)designClient.Height);
             // The factor never goes below 1, so on a small monitor the design size can still
             // overflow.
-            if(raw<1f)raw=1f;
-            return raw;
+            if(factor<1f)factor=1f;
+            return factor;
         }
     }
 
@@ -139,7 +139,7 @@ namespace DeviceBattery
                 if(label!=null)
                 {
                     var max=label.MaximumSize;
-                    if(!max.IsEmpty) _designMaxWidth[child]=new Size((int)Math.Round(label.MaximumSize.Width/factor),label.MaximumSize.Height);
+                    if(!max.IsEmpty) _designMaxWidth[child]=new Size((int)Math.Round(max.Width/factor),max.Height);
                 }
                 if(child.HasChildren)SyncDesign(child,factor);
             }
