@@ -404,8 +404,8 @@ namespace DeviceBattery
                 reading.Confidence = ReadingConfidence.High;
                 reading.Source = BatterySourceKind.BleGatt;
                 reading.Charging = null;
-                reading.Raw = string.Join(",", values.ConvertAll(new Converter<int, string>(
-                    delegate(int v) { return v.ToString(CultureInfo.InvariantCulture); })).ToArray());
+                reading.Raw = string.Join(",", values.ConvertAll(
+                    delegate(int v) { return v.ToString(CultureInfo.InvariantCulture); }).ToArray());
                 reading.Timestamp = DateTime.Now;
 
                 if (values.Count == 1)
