@@ -434,7 +434,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
                 List<GattDescriptor> descriptors = new List<GattDescriptor>();
                 string description = _item.Get("desc");
                 if (description != null && descriptorUuid == UserDescriptionUuid)
-                    descriptors.Add(new GattDescriptor(Encoding.UTF8.GetBytes(description), _item.Get("descread") != "silent"));
+                    descriptors.Add(new GattDescriptor(Encoding.UTF8.GetBytes(description), !_item.Is("descread", "silent")));
                 return new GattDescriptorsResult { Status = GattCommunicationStatus.Success, Descriptors = descriptors.AsReadOnly() };
             });
         }
